@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using BoxCar.Core;
+using BoxCar.Core.Git;
+using BoxCar.Core.Git.Providers;
+using BoxCar.Core.Licensing;
+using BoxCar.Core.Prerequisites;
+using BoxCar.Core.Secrets;
+using BoxCar.Engine.Mac.Prerequisites;
+using BoxCar.Engine.Mac.Vm;
+using BoxCar.Engine.Windows.Prerequisites;
+
+namespace BoxCar.App;
+
+/// <summary>
+/// Composition root holding the long-lived services for one app run; it is disposed on shutdown.
+/// </summary>
+public sealed class AppServices : IDisposable
+{
+    public SettingsStore Settings { get; }
+    public ILicenseService License { get; }
+    public GitRepoService GitRepos { get; }
+    public ISecretStore Secrets { get; }
+    public GitProviderService GitProviders { get; }
+    public IDockerBackend Backend { get; }
+    public IEngineHost Engine { get; }
+    public DockerStore Store { get; }
+    public SetupCoordinator Setup { get; }
+    public bool IsMockMode { get; }
+    public bool AgentsEnabled { get; init; }
+
+    public DockerEndpoint Endpoint { get; }
+
+    public EngineSelectionResult Selection { get; }
+
+    public string? LaunchEngineChoice { get; }
+
+    public bool IsExternalEngine => Selection.Kind == EngineKind.External;
+
+    /// <summary>
+    /// Windows always counts as having a bundled engine; macOS does only when the vfkit host
+    /// reports that it is available.
+    /// </summary>
+    public static bool BundledEngineAvailable() =>
+        OperatingSystem.IsWindows()
+        || (OperatingSystem.IsMacOS() && VfkitEngineHost.IsAvailable());
+
+    public string? ExecFormatAdviceFor(string? text)
+    {
+        if (!ExecFormatAdvice.Matches(text)) return null;
+        var rosetta = Setup.Report.Items.FirstOrDefault(i => i.Id == "mac-rosetta");
+        // The Rosetta manual command is attached only when that prerequisite is present and
+        // unsatisfied.
+        var fix = rosetta is { IsSatisfied: false } ? rosetta.ManualCommand : null;
+        return ExecFormatAdvice.For(text, fix);
+    }
+
+    private readonly GvproxyPortForwarder? _portForwarder;
+    private readonly IDisposable? _portForwardSubscription;
+
+    private IPrerequisiteChecker BuildPrerequisiteChecker()
+    {
+        // Order matters: mock mode wins, then an external engine on Windows, then the per-OS
+        // checkers, and anything else falls back to a no-op checker.
+        if (IsMockMode)
+            return new NullPrerequisiteChecker();
+        if (IsExternalEngine && OperatingSystem.IsWindows())
+            return new ExternalEnginePrerequisiteChecker(Endpoint);
+        if (OperatingSystem.IsWindows())
+            return new WindowsPrerequisiteChecker();
+        if (OperatingSystem.IsMacOS())
+            return new MacPrerequisiteChecker(
+                Selection.Kind == EngineKind.System,
+                Endpoint,
+                Selection.Kind == EngineKind.Bundled,
+                EngineSelection.Effective(Settings.Current) == "bundled");
+        if (OperatingSystem.IsLinux())
+            return new LinuxPrerequisiteChecker(Endpoint);
+        return new NullPrerequisiteChecker();
+    }
+
+    public void StartBackground()
+    {
+        Store.Start();
+        License.StartPeriodicRevalidation();
+    }
+
+    public async Task StartEngineAsync()
+    {
+        // With lazy start enabled, nothing is started here.
+        if (Settings.Current.LazyEngineStart) return;
+        try
+        {
+            await Engine.StartAsync().ConfigureAwait(false);
+            if (OperatingSystem.IsWindows()
+                && Selection.Kind is EngineKind.Bundled or EngineKind.System)
+            {
+                // This step runs only on Windows and only for engines the app manages, never for
+                // external ones.
+                await BoxCar.Engine.Windows.ContextRegistrar.EnsureRegisteredAsync().ConfigureAwait(false);
+            }
+        }
+        catch
+        {
+        }
+    }
+
+    public void Dispose()
+    {
+        // The subscription is disposed before the forwarder so no reconcile can be queued on a
+        // disposed forwarder.
+        _portForwardSubscription?.Dispose();
+        _portForwarder?.Dispose();
+        Store.Dispose();
+        Backend.Dispose();
+        Engine.Dispose();
+        License.Dispose();
+        GitProviders.Dispose();
+    }
+
+    private void OnContainersChanged(IReadOnlyCollection<Core.Models.ContainerInfo> items) =>
+        _ = _portForwarder!.ReconcileAsync(items.ToArray());
+
+    private void OnEngineStatusChanged(object? _, Core.Models.EngineStatus status)
+    {
+        // Ports are reconciled only once the engine reaches Running, using the current container
+        // snapshot.
+        if (status != Core.Models.EngineStatus.Running || _portForwarder is null) return;
+        _ = _portForwarder.ReconcileAsync(Store.Containers.Items.ToArray());
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace BoxCar.App.Views;
+
+public partial class ContainerDetailView : UserControl
+{
+}
