@@ -38,7 +38,7 @@ public sealed class ContainerFiles(IDockerBackend backend)
             var r = await backend.ExecAsync(
                 containerId,
                 ["/bin/sh", "-c", command],
-                user: null, CommandTimeout, maxOutputChars: ListingCharLimit, ct);
+                workingDir: null, CommandTimeout, maxOutputChars: ListingCharLimit, ct);
             outcome = new(r.ExitCode, r.Output, r.TimedOut, null);
         }
         catch (Exception ex)
@@ -88,7 +88,7 @@ public sealed class ContainerFiles(IDockerBackend backend)
             var r = await backend.ExecAsync(
                 containerId,
                 ["/bin/sh", "-c", command],
-                user: null, CommandTimeout, maxOutputChars: maxBytes, ct);
+                workingDir: null, CommandTimeout, maxOutputChars: maxBytes, ct);
 
             if (r.TimedOut) return $"(timed out reading {path})";
 

@@ -10,7 +10,7 @@ namespace BoxCar.Core;
 public static partial class ContainerHealth
 {
     // The exit code from a status like "Exited (137) 2 hours ago" or "Dead (2)", or null.
-    public static int? ExitCode(ContainerInfo container)
+    public static int? ExitCode(this ContainerInfo container)
     {
         // The first parenthesised integer wins, so "Exited (137)" yields 137; a value too large
         // for int fails TryParse and gives null.
@@ -22,7 +22,7 @@ public static partial class ContainerHealth
     }
 
     // The healthcheck verdict, parsed from the adapter's status prose.
-    public static HealthCheck Health(ContainerInfo container)
+    public static HealthCheck Health(this ContainerInfo container)
     {
         var status = container.Status;
 

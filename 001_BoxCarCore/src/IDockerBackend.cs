@@ -33,7 +33,7 @@ public interface IDockerBackend : IDisposable
     /// </summary>
     Task PullImageAsync(string reference, IProgress<PullProgress> progress, CancellationToken ct = default);
 
-    Task RemoveImageAsync(string id, bool force, CancellationToken ct = default);
+    Task RemoveImageAsync(string id, bool force = false, CancellationToken ct = default);
 
     Task RemoveVolumeAsync(string name, CancellationToken ct = default);
 
@@ -54,7 +54,7 @@ public interface IDockerBackend : IDisposable
     Task<ExecResult> ExecAsync(
         string id,
         IReadOnlyList<string> command,
-        string workingDir,
+        string? workingDir,
         TimeSpan timeout,
         int maxOutputChars,
         CancellationToken ct = default);

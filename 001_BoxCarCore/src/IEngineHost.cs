@@ -10,7 +10,7 @@ public interface IEngineHost : IDisposable
     /// </summary>
     EngineStatus Status { get; }
 
-    string StatusDetail { get; }
+    string? StatusDetail { get; }
 
     event EventHandler<EngineStatus> StatusChanged;
 

@@ -106,7 +106,7 @@ internal static class ProjectCommands
         rebuild.Arguments.Add(service);
         rebuild.Options.Add(timeout);
         rebuild.SetAction((r, ct) => CliApp.Guard(ctx, () => RunAsync(
-            ctx, r.GetRequiredValue(project), new[] { r.GetRequiredValue(service) }, ComposeAction.Rebuild,
+            ctx, r.GetRequiredValue(project), new[] { r.GetRequiredValue(service) }, ComposeAction.RebuildService,
             build: true, r.GetValue(timeout), defaultTimeout: 300, ct)));
         return rebuild;
     }

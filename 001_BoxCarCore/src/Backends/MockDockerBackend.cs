@@ -281,7 +281,7 @@ public sealed class MockDockerBackend : IDockerBackend, IDisposable
             await Task.Delay(200, ct);
             progress?.Report(new PullProgress(
                 i < 10 ? "Downloading" : "Pull complete", "layer1",
-                CurrentBytes: 50_000_000L * i / 10, TotalBytes: 50_000_000L));
+                Current: 50_000_000L * i / 10, Total: 50_000_000L));
         }
         // "sha256:" is 7 chars and two N-format Guids add 64 hex chars, so slicing to 71 keeps a
         // full 64-digit digest, like the seeded ids. Each pull gets a new id, so pulling the same

@@ -34,7 +34,7 @@ public sealed record ContainerInfo
     /// </summary>
     public IReadOnlyDictionary<string, string> Labels { get; init; } = new Dictionary<string, string>();
 
-    /// <summary>Mount strings (e.g. <c>"container-name:/path"</c> or <c>"named-volume:/path"</c>).</summary>
+    /// <summary>Names of the named volumes mounted in the container (bare names, as volumes are listed).</summary>
     public IReadOnlyList<string> Volumes { get; init; } = [];
 
     /// <summary>Docker network names this container is attached to.</summary>

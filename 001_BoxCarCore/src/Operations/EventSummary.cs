@@ -10,5 +10,5 @@ public sealed record EventSummary(
     DateTimeOffset Time,
     string Type,
     string Action,
-    string Name,
-    string ExitCode);
+    string? Name,
+    string? ExitCode);

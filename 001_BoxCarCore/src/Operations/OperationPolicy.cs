@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BoxCar.Core.Infrastructure;
 using BoxCar.Core.Models;
 
 namespace BoxCar.Core.Operations;
@@ -44,11 +43,11 @@ public sealed record ExecOutcome(
 public sealed record ComposeOutcome(
     string Project,
     string Action,
-    string WorkingDir,
+    string? WorkingDir,
     IReadOnlyList<string> Services,
     IReadOnlyList<string> Argv,
     int? ExitCode,
     bool TimedOut,
     bool Truncated,
-    string Note,
+    string? Note,
     string Output);

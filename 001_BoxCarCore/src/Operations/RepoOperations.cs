@@ -7,7 +7,7 @@ namespace BoxCar.Core.Operations;
 public sealed record RepoLookup(RepoInfo? Repo, string? Note);
 
 /// Containers a repo's stack runs, or a note when no repo matched.
-public sealed record RepoContainers(IReadOnlyList<ContainerSummary> Containers, string? Note);
+public sealed record RepoContainers(IReadOnlyList<ContainerSummary>? Containers, string? Note);
 
 /// Repo, stack, and manual-path operations, shared by both agent surfaces and
 /// the UI. Git always runs on the host.
@@ -50,7 +50,7 @@ public sealed class RepoOperations(IDockerBackend backend, SettingsStore setting
         // the path both count; the first hit wins.
         var repo = repos.FirstOrDefault(r => GitParsing.PathIsWithin(r.Path, repoPath) || GitParsing.PathIsWithin(repoPath, r.Path));
         if (repo is null)
-            return new RepoContainers(null!, $"No connected repository at '{repoPath}'. Use list_repos.");
+            return new RepoContainers(null, $"No connected repository at '{repoPath}'. Use list_repos.");
         var containers = await backend.ListContainersAsync(ct).ConfigureAwait(false);
         List<ContainerSummary> items = [];
         items.AddRange(containers.Where(c => c.ComposeProject is { } p && repo.ComposeProjects.Contains(p))

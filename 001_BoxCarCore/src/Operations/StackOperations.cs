@@ -4,19 +4,6 @@ using BoxCar.Core.Git;
 using BoxCar.Core.Models;
 namespace BoxCar.Core.Operations;
 
-/// A compose operation's outcome, as the UI and the agent surfaces both need.
-public sealed record ComposeOutcome(
-    string Project,
-    string Action,
-    string? WorkingDir,
-    IReadOnlyList<string> Services,
-    IReadOnlyList<string> Argv,
-    int ExitCode,
-    bool TimedOut,
-    bool Truncated,
-    string? Note,
-    string Output);
-
 /// Container exec and compose operations, shared by the agent surfaces and
 /// the UI.
 public sealed class StackOperations(IDockerBackend backend, SettingsStore settings, GitRepoService git)

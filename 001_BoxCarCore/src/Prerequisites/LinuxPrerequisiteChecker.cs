@@ -1,5 +1,4 @@
 using BoxCar.Core.Ai;
-using BoxCar.Core.Containers;
 
 namespace BoxCar.Core.Prerequisites;
 

@@ -1,5 +1,3 @@
-using BoxCar.Core.Containers;
-
 namespace BoxCar.Core.Prerequisites;
 
 /// <summary>

@@ -43,7 +43,7 @@ public sealed class ServiceRowViewModel : ViewModelBase
         _containers = containers;
         // A service with a single port shows it simply as "Port". Ports are editable unless the
         // service fixes them.
-        Ports = service.Ports.Select(service.Ports.Count == 1
+        Ports = service.Ports.Select<DevServicePort, ServicePortViewModel>(service.Ports.Count == 1
             ? p => new ServicePortViewModel(p with { Label = "Port" }, !service.FixedPorts)
             : p => new ServicePortViewModel(p, !service.FixedPorts)).ToList();
         _warning = emulationWarning(service) ?? "";

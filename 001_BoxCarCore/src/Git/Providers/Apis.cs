@@ -184,10 +184,10 @@ public sealed class GitHubApi(HttpClient http) : ProviderApiBase(http)
             {
                 foreach (JsonElement r in doc.RootElement.EnumerateArray())
                 {
-                    // FullName is set to the owner login alone, not owner/name.
+                    // Owner is the owner login alone; FullName joins it with the name.
                     string owner = r.TryGetProperty("owner", out JsonElement o) ? Str(o, "login") ?? "" : "";
                     repos.Add(new RemoteRepository(
-                        FullName: owner,
+                        Owner: owner,
                         Name: Str(r, "name") ?? "",
                         Description: Str(r, "description"),
                         IsPrivate: Bool(r, "private"),
@@ -243,7 +243,7 @@ public sealed class GitLabApi(HttpClient http) : ProviderApiBase(http)
                         ? Str(ns, "full_path") ?? ""
                         : "";
                     repos.Add(new RemoteRepository(
-                        FullName: group,
+                        Owner: group,
                         Name: Str(r, "path") ?? Str(r, "name") ?? "",
                         Description: Str(r, "description"),
                         IsPrivate: Str(r, "visibility") != "public",
@@ -333,7 +333,7 @@ public sealed class BitbucketApi(HttpClient http) : ProviderApiBase(http)
                         mb.ValueKind == JsonValueKind.Object ? Str(mb, "name") : null;
 
                     repos.Add(new RemoteRepository(
-                        FullName: workspace,
+                        Owner: workspace,
                         Name: slug,
                         Description: Str(r, "description"),
                         IsPrivate: Bool(r, "is_private"),

@@ -59,7 +59,7 @@ public static class StackTools
         [Description("Seconds before the build is abandoned (default 300, max 900)")] int timeoutSeconds = 300,
         CancellationToken ct = default)
         => RunComposeAsync(backend, settings, git, project, new[] { service },
-            ComposeAction.Rebuild, build: true, timeoutSeconds, defaultTimeout: 300, ct);
+            ComposeAction.RebuildService, build: true, timeoutSeconds, defaultTimeout: 300, ct);
 
     [McpServerTool(Name = "compose_up"), Description(
         "Start (or recreate) a compose project's services, optionally " +
