@@ -26,9 +26,9 @@ if docker -H "unix://$sock" info >/dev/null 2>&1; then
         rootfs=$(mktemp -d)
         mkdir -p "$rootfs/bin" "$rootfs/tmp" "$rootfs/etc"
         cp /bin/busybox "$rootfs/bin/busybox"
-        for applet in $("$rootfs/bin/busybox" --list); do ln -sf busybox "$rootfs/bin/$applet"; done
+        for applet in $("$rootfs/bin/busybox" --list); do [ "$applet" = busybox ] || ln -s busybox "$rootfs/bin/$applet"; done
         echo "root:x:0:0:root:/root:/bin/sh" >"$rootfs/etc/passwd"
-        tar -C "$rootfs" -c . | docker -H "unix://$sock" import -c 'CMD ["sh"]' - local/busybox:1 >/dev/null
+        tar -C "$rootfs" -c . | docker -H "unix://$sock" import -c 'ENV PATH=/bin' -c 'CMD ["sh"]' - local/busybox:1 >/dev/null
         rm -rf "$rootfs"
     fi
 else
