@@ -31,6 +31,11 @@ if docker -H "unix://$sock" info >/dev/null 2>&1; then
         tar -C "$rootfs" -c . | docker -H "unix://$sock" import -c 'ENV PATH=/bin' -c 'CMD ["sh"]' - local/busybox:1 >/dev/null
         rm -rf "$rootfs"
     fi
+    # The Compose v2 plugin's stand-in (stubs/), unless a real `docker compose` answers.
+    plugin=$HOME/.docker/cli-plugins/docker-compose
+    if ! docker compose version >/dev/null 2>&1 || grep -qs STAND-IN "$plugin"; then
+        install -D -m 755 stubs/docker-compose "$plugin"
+    fi
 else
     echo "== no Docker engine here: the tests that need one are skipped"
 fi

@@ -274,13 +274,15 @@ public sealed class DockerDotNetBackend(Uri endpoint) : IDockerBackend, IDisposa
     public async Task<IReadOnlyList<DockerEvent>> GetEventsAsync(DateTimeOffset since, DateTimeOffset until, CancellationToken ct = default)
     {
         // With an until the engine replays its history up to then and closes the stream, so the
-        // call returns once the list is complete.
+        // call returns once the list is complete. The times go as "seconds.fraction": whole
+        // seconds would cut off whatever happened in the last second before until.
+        static string Seconds(DateTimeOffset t) => (t.ToUnixTimeMilliseconds() / 1000m).ToString("0.000", CultureInfo.InvariantCulture);
         var events = new List<DockerEvent>();
         await _client.System.MonitorEventsAsync(
             new ContainerEventsParameters
             {
-                Since = since.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture),
-                Until = until.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture),
+                Since = Seconds(since),
+                Until = Seconds(until),
             },
             new Reporter<Message>(m => events.Add(ToEvent(m))),
             ct).ConfigureAwait(false);
