@@ -75,7 +75,7 @@ public class App : Application
         // picker is skipped and StartApp runs straight away.
         if (!external.Any(e => e.IsLive)) return null;
 
-        return new EngineChoiceViewModel(store, isFirstLaunch: true, engines: external);
+        return new EngineChoiceViewModel(store, bundledAvailable: true, launchChoice: null, discovered: external);
     }
 
     private void StartApp()
@@ -153,12 +153,12 @@ public class App : Application
         try
         {
             var decision = await Services.Setup.EvaluateAsync().ConfigureAwait(false);
-            if (decision == Core.Prerequisites.GateDecision.BlockingUi)
+            if (decision == Core.Prerequisites.GateDecision.Blocking)
             {
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(ShowSetupDialogAsync);
                 // The decision is read again because the dialog may have resolved the
                 // prerequisites.
-                if (Services.Setup.Decision == Core.Prerequisites.GateDecision.BlockingUi)
+                if (Services.Setup.Decision == Core.Prerequisites.GateDecision.Blocking)
                 {
                     Avalonia.Threading.Dispatcher.UIThread.Post(() => Quit(stopEngine: false));
                     return;
@@ -183,7 +183,7 @@ public class App : Application
     {
         if (Services == null) return;
         await ShowSetupDialogAsync();
-        if (Services.Setup.Decision != Core.Prerequisites.GateDecision.BlockingUi
+        if (Services.Setup.Decision != Core.Prerequisites.GateDecision.Blocking
             && Services.Engine.Status == Core.Models.EngineStatus.Stopped)
             await Services.StartEngineAsync();
     }

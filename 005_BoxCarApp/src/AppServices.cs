@@ -3,14 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using BoxCar.Core;
+using BoxCar.Core.Backends;
 using BoxCar.Core.Git;
 using BoxCar.Core.Git.Providers;
 using BoxCar.Core.Licensing;
 using BoxCar.Core.Prerequisites;
 using BoxCar.Core.Secrets;
+using BoxCar.Core.Services;
+using DynamicData;
 using BoxCar.Engine.Mac.Prerequisites;
 using BoxCar.Engine.Mac.Vm;
 using BoxCar.Engine.Windows.Prerequisites;
+using BoxCar.Engine.Windows.Wsl;
 
 namespace BoxCar.App;
 
@@ -31,13 +35,50 @@ public sealed class AppServices : IDisposable
     public bool IsMockMode { get; }
     public bool AgentsEnabled { get; init; }
 
-    public DockerEndpoint Endpoint { get; }
+    public DockerEndpoint? Endpoint { get; }
 
     public EngineSelectionResult Selection { get; }
 
     public string? LaunchEngineChoice { get; }
 
     public bool IsExternalEngine => Selection.Kind == EngineKind.External;
+
+    public AppServices()
+    {
+        Settings = new SettingsStore();
+        // The engine and backend are chosen exactly as every other BoxCar program chooses them.
+        var headless = HeadlessBackend.Create(Settings.Current, DiscoveryHost.Current, EngineLayout.IsSystemServiceInstalled);
+        Backend = headless.Backend;
+        Endpoint = headless.Endpoint;
+        IsMockMode = headless.IsMock;
+        Selection = new EngineSelectionResult(headless.Kind, headless.Endpoint);
+        LaunchEngineChoice = Settings.Current.EngineChoice.Length > 0 ? Settings.Current.EngineChoice : null;
+        Engine = Selection.Kind switch
+        {
+            EngineKind.Mock => new NullEngineHost(),
+            EngineKind.Service => new ServiceEngineHost(
+                ct => Backend.PingAsync(ct), Endpoint!.Description, ServiceEngineHost.StartHintForCurrentOs()),
+            EngineKind.Bundled when OperatingSystem.IsMacOS() => new VfkitEngineHost(null, Settings.Reload),
+            EngineKind.Bundled when OperatingSystem.IsWindows() => new WslEngineHost(settings: Settings.Reload),
+            _ => new ExternalEngineHost(Endpoint),
+        };
+        Store = new DockerStore(Backend, new StateCache());
+        License = new LicenseService(new LicenseStateStore(), new PolarClient());
+        Secrets = new FileSecretStore();
+        GitRepos = new GitRepoService();
+        GitProviders = new GitProviderService(Settings, Secrets);
+        Setup = new SetupCoordinator(BuildPrerequisiteChecker());
+        AgentsEnabled = FeatureFlags.Agents;
+
+        // The bundled macOS engine publishes container ports through gvproxy, kept in step with
+        // the containers and with each engine start.
+        if (Engine is VfkitEngineHost vfkit)
+        {
+            _portForwarder = new GvproxyPortForwarder(vfkit.GvproxyApiSocketPath, VfkitEngineHost.GuestIp);
+            _portForwardSubscription = Store.Containers.Connect().ToCollection().Subscribe(OnContainersChanged);
+            Engine.StatusChanged += OnEngineStatusChanged;
+        }
+    }
 
     /// <summary>
     /// Windows always counts as having a bundled engine; macOS does only when the vfkit host
@@ -72,9 +113,9 @@ public sealed class AppServices : IDisposable
             return new WindowsPrerequisiteChecker();
         if (OperatingSystem.IsMacOS())
             return new MacPrerequisiteChecker(
-                Selection.Kind == EngineKind.System,
-                Endpoint,
                 Selection.Kind == EngineKind.Bundled,
+                Endpoint,
+                Selection.Kind == EngineKind.Service,
                 EngineSelection.Effective(Settings.Current) == "bundled");
         if (OperatingSystem.IsLinux())
             return new LinuxPrerequisiteChecker(Endpoint);
@@ -95,7 +136,7 @@ public sealed class AppServices : IDisposable
         {
             await Engine.StartAsync().ConfigureAwait(false);
             if (OperatingSystem.IsWindows()
-                && Selection.Kind is EngineKind.Bundled or EngineKind.System)
+                && Selection.Kind is EngineKind.Bundled or EngineKind.Service)
             {
                 // This step runs only on Windows and only for engines the app manages, never for
                 // external ones.

@@ -38,12 +38,12 @@ public static class LicensingResources
     /// "Enter" passes through as Core worded it; other failures get fixed wording.</summary>
     public static string DescribeActivationFailure(LicenseResult result) => result.Error switch
     {
-        LicenseError.BadRequest when result.Message is { Length: > 0 } m
+        LicenseError.InvalidKey when result.Message is { Length: > 0 } m
             && m.StartsWith("Enter", System.StringComparison.Ordinal) => m,
-        LicenseError.BadRequest => "That key wasn't recognized — check for typos.",
-        LicenseError.MaxActivations => "This key is activated on the maximum number of machines — deactivate one first.",
-        LicenseError.KeyInvalid => "This key has expired or been disabled.",
-        LicenseError.Offline => "Couldn't reach the license server — check your connection.",
+        LicenseError.InvalidKey => "That key wasn't recognized — check for typos.",
+        LicenseError.ActivationLimitReached => "This key is activated on the maximum number of machines — deactivate one first.",
+        LicenseError.KeyExpiredOrDisabled => "This key has expired or been disabled.",
+        LicenseError.Network => "Couldn't reach the license server — check your connection.",
         _ => result.Message ?? "Activation failed — please try again.",
     };
 

@@ -52,7 +52,7 @@ public sealed class SetupCoordinator
             {
                 // The install runs with no progress reporting. Cancellation also lands in the
                 // catch below and is swallowed.
-                await Checker.InstallAsync(report.SilentlyFixable, progress: null, ct).ConfigureAwait(false);
+                await Checker.InstallAsync(report.SilentlyFixable, log: null, ct).ConfigureAwait(false);
                 // The state is probed again rather than assumed, since an install can succeed only
                 // in part.
                 report = await ProbeAsync(ct).ConfigureAwait(false);

@@ -24,7 +24,7 @@ catch (Exception ex)
     return 1;
 }
 
-// Exit code 2 marks a usage error, apart from 1 for a failed command and 3 for running on Linux.
+// Exit code 2 marks a usage error, apart from 1 for a failed command and 3 for `run` on Linux.
 static int Usage()
 {
     Console.Error.WriteLine(

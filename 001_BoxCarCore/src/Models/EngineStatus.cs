@@ -14,5 +14,11 @@ public enum EngineStatus
     Starting,
     Running,
     Degraded,
-    Error
+    Error,
+
+    /// <summary>No status has been established yet; the supervisor starts such an engine.</summary>
+    Unknown,
+
+    /// <summary>The host still serves its endpoint, but the engine behind it has stopped; the next client starts it again.</summary>
+    Idle
 }

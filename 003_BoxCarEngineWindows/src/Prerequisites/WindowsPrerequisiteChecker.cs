@@ -64,7 +64,7 @@ public sealed class WindowsPrerequisiteChecker : IPrerequisiteChecker
                     Id = WindowsBuildId,
                     Title = "Windows 10 version 2004 or newer",
                     Importance = PrerequisiteImportance.Required,
-                    State = PrerequisiteState.Unavailable,
+                    State = PrerequisiteState.Blocked,
                     Detail = $"This machine is build {build}; WSL 2 needs {MinimumWindowsBuild} or newer. "
                            + "Update Windows, then start BoxCar again.",
                     HelpUrl = WslDocsUrl,
@@ -136,7 +136,7 @@ public sealed class WindowsPrerequisiteChecker : IPrerequisiteChecker
             // the only fix is a restart, and the engine cannot start until it happens.
             return item with
             {
-                State = PrerequisiteState.RebootRequired,
+                State = PrerequisiteState.NeedsRestart,
                 Detail = "WSL 2 is installed but Windows has not restarted yet. "
                        + "Restart to finish, then BoxCar will start its engine.",
                 CanInstall = false,
@@ -225,7 +225,7 @@ public sealed class WindowsPrerequisiteChecker : IPrerequisiteChecker
             Id = EngineImageId,
             Title = "Engine image",
             Importance = PrerequisiteImportance.Required,
-            State = present ? PrerequisiteState.Satisfied : PrerequisiteState.Unavailable,
+            State = present ? PrerequisiteState.Satisfied : PrerequisiteState.Blocked,
             Detail = present
                 ? "the engine image shipped with this install"
                 : $"rootfs.tar.gz is missing from {Path.GetDirectoryName(engineImagePath)}. "

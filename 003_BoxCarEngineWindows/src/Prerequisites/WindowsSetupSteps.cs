@@ -124,12 +124,12 @@ public static class WindowsSetupSteps
 
         bool success = failures.Count == 0;
         return new PrerequisiteInstallOutcome(
-            Succeeded: success,
-            RebootRequired: rebootRequired,
+            Success: success,
+            RestartRequired: rebootRequired,
             Summary: success
                 ? (rebootRequired ? "Windows features enabled — restart to finish" : "setup complete")
                 : string.Join("; ", failures),
-            DetailForUser: rebootRequired
+            RestartInstruction: rebootRequired
                 ? "Restart Windows to finish enabling WSL 2."
                 : null);
     }

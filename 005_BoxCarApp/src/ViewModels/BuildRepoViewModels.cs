@@ -79,7 +79,7 @@ public abstract class ExpandableViewModel : ViewModelBase
         _onExpandedChanged = onExpandedChanged;
 
         ToggleExpandCommand =
-            ReactiveCommand.Create(() => IsExpanded = !IsExpanded);
+            ReactiveCommand.Create(() => { IsExpanded = !IsExpanded; });
     }
 
     public bool IsExpanded

@@ -1,9 +1,10 @@
 using System.Collections.ObjectModel;
-using BoxCar.Core.Engine;
 using BoxCar.Core.Models;
 using ReactiveUI;
 
 namespace BoxCar.App.ViewModels;
+
+public enum CleanupKind { Volume, Network, Image }
 
 /// <summary>One removable piece — a volume, network, or image — backing a checkbox
 /// row in the cleanup dialog. <see cref="IsSelected"/> drives which pieces get swept up.

@@ -140,7 +140,7 @@ public sealed class CloneRepoViewModel : ViewModelBase
     private void RebuildSources()
     {
         Sources.Clear();
-        Sources.Add(new SourceOptionViewModel(UrlSourceId, "URL") { IsChecked = _sourceId == UrlSourceId });
+        Sources.Add(new SourceOptionViewModel(UrlSourceId, "URL", null) { IsChecked = _sourceId == UrlSourceId });
         foreach (var tile in Providers.Where(p => p.IsConnected))
             Sources.Add(new SourceOptionViewModel(tile.Id, tile.Name, tile.Glyph) { IsChecked = _sourceId == tile.Id });
 

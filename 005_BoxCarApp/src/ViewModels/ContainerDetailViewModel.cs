@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Reactive;
 using BoxCar.App.Controls;
 using BoxCar.Core;
-using BoxCar.Core.Engine;
 using BoxCar.Core.Models;
 using ReactiveUI;
 
@@ -66,9 +65,9 @@ public sealed class ContainerDetailViewModel : ViewModelBase, IDisposable
 
     public ObservableCollection<LogLine> LogLines { get; } = new();
     public StatsSeriesViewModel Cpu { get; } = new("CPU",
-        "Brush.Chart.Series1", v => $"{v:F1}%", Percent, axisMax: 100);
+        "Brush.Chart.Series1", v => $"{v:F1}%", Percent, fixedMax: 100);
     public StatsSeriesViewModel Memory { get; } = new("Memory",
-        "Brush.Chart.Series2", v => $"{v:F1}%", Percent, axisMax: 100);
+        "Brush.Chart.Series2", v => $"{v:F1}%", Percent, fixedMax: 100);
     public StatsSeriesViewModel NetRx { get; } = new("Net ↓",
         "Brush.Chart.Series3", FormatRate, Throughput);
     public StatsSeriesViewModel NetTx { get; } = new("Net ↑",
@@ -159,13 +158,13 @@ public sealed class ContainerDetailViewModel : ViewModelBase, IDisposable
             "container:" + Info.Id,
             Info.Name,
             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-            devNode: null,
-            tabIndex: null,
-            onClosed: _ => { },
-            onFocus: _ => { },
+            repoPath: null,
+            command: null,
+            activate: _ => { },
+            close: _ => { },
             // No -w: docker exec starts in the image's own WORKDIR.
-            executablePath: DockerCliLocator.DockerBinary,
-            arguments: new[]
+            processPath: DockerCliLocator.DockerBinary,
+            processArgs: new[]
             {
                 "exec", "-it", Info.Id,
                 // Prefer bash, fall back to sh for distros that don't ship it (Alpine).

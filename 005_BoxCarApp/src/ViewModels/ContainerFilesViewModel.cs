@@ -35,9 +35,9 @@ public sealed class ContainerFilesViewModel : ViewModelBase
     string _previewText = "";
 
     public ObservableCollection<ContainerFileRowViewModel> Entries { get; } = [];
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> UpCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> RefreshCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> ClosePreviewCommand { get; }
+    public ReactiveCommand<Unit, Unit> UpCommand { get; }
+    public ReactiveCommand<Unit, Unit> RefreshCommand { get; }
+    public ReactiveCommand<Unit, Unit> ClosePreviewCommand { get; }
 
     public ContainerFilesViewModel(IDockerBackend backend, string containerId, CancellationToken ct)
     {
@@ -193,7 +193,7 @@ public sealed class ContainerFileRowViewModel : ViewModelBase
         OpenCommand = ReactiveCommand.Create(() => owner.Open(this));
     }
 
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> OpenCommand { get; }
+    public ReactiveCommand<Unit, Unit> OpenCommand { get; }
 
     public string Name => _entry.Name;
     public bool IsDirectory => _entry.IsDirectory;
@@ -209,7 +209,7 @@ public sealed class ContainerFileRowViewModel : ViewModelBase
     {
         ContainerFileKind.Directory => "📁",
         ContainerFileKind.Symlink => "🔗",
-        ContainerFileKind.Special => "⚙",
+        ContainerFileKind.Other => "⚙",
         _ => "📄",
     };
 

@@ -253,7 +253,7 @@ public sealed class GroupHeaderViewModel : ViewModelBase
         }
     }
     public BoxCar.Core.HealthTone Tone { get; }
-    public ReactiveUI.ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> ToggleExpandCommand { get; }
+    public ReactiveUI.ReactiveCommand<Unit, Unit> ToggleExpandCommand { get; }
 
     public ObservableCollection<ContainerRowViewModel> Rows { get; } = [];
 
@@ -356,10 +356,10 @@ public sealed class ContainerRowViewModel : ViewModelBase
         new RowFact("Volumes", Info.Volumes.Count > 0 ? string.Join(", ", Info.Volumes) : "—"),
     };
 
-    public ReactiveUI.ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> StartCommand { get; }
-    public ReactiveUI.ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> StopCommand { get; }
-    public ReactiveUI.ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> RestartCommand { get; }
-    public ReactiveUI.ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> DebugWithAiCommand { get; }
+    public ReactiveUI.ReactiveCommand<Unit, Unit> StartCommand { get; }
+    public ReactiveUI.ReactiveCommand<Unit, Unit> StopCommand { get; }
+    public ReactiveUI.ReactiveCommand<Unit, Unit> RestartCommand { get; }
+    public ReactiveUI.ReactiveCommand<Unit, Unit> DebugWithAiCommand { get; }
     public bool CanDebugWithAi { get; }
 
     string _actionError = "";

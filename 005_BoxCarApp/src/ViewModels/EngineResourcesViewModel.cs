@@ -154,9 +154,7 @@ public sealed class EngineResourcesViewModel : ViewModelBase
         get
         {
             EngineStatus status = _engine.Status;
-            // External counts as running here too, so a running engine with unknown sizing still
-            // offers a restart.
-            bool running = status == EngineStatus.Running || status == EngineStatus.External;
+            bool running = status == EngineStatus.Running;
             // Unknown active sizing, from an engine started by an earlier session, is treated as
             // needing a restart, since it cannot be shown to match.
             return running && (_engine.ActiveResources == null || _engine.ActiveResources != Pending);
@@ -173,7 +171,7 @@ public sealed class EngineResourcesViewModel : ViewModelBase
                 case EngineStatus.Starting:
                     return "The engine is starting…";
 
-                case EngineStatus.Running or EngineStatus.External:
+                case EngineStatus.Running:
                     EngineResources? active = _engine.ActiveResources;
                     return active == null
                         ? "The engine was started by an earlier session, so its sizing is not known. The next start uses " + pending.Describe() + "."

@@ -85,9 +85,9 @@ public sealed class MainWindowViewModel : ViewModelBase
         IsReconciling = !services.Store.IsLive;
 
         DismissNagCommand = ReactiveCommand.Create(() => { _nagDismissed = true; RaiseLicenseNagChanged(); });
-        GoToLicenseSettingsCommand = ReactiveCommand.Create(() => SelectedSectionName = "Settings");
+        GoToLicenseSettingsCommand = ReactiveCommand.Create(() => { SelectedSectionName = "Settings"; });
         SelectSectionCommand = ReactiveCommand.Create<string>(section => SelectedSectionName = section);
-        ToggleDockerGroupCommand = ReactiveCommand.Create(() => IsDockerExpanded = !IsDockerExpanded);
+        ToggleDockerGroupCommand = ReactiveCommand.Create(() => { IsDockerExpanded = !IsDockerExpanded; });
         BuyLicenseCommand = ReactiveCommand.Create(LicensingResources.OpenBuyPage);
     }
 
@@ -102,8 +102,8 @@ public sealed class MainWindowViewModel : ViewModelBase
     public string LicenseNagText => _services.License.Status switch
     {
         LicenseStatus.TrialExpired => "Your 30-day commercial trial has ended. BoxCar stays fully functional — commercial use requires a license.",
-        LicenseStatus.GraceExpired => "Your license couldn't be verified recently. Connect to the internet or re-activate it.",
-        LicenseStatus.Revoked => "Your license key is no longer valid.",
+        LicenseStatus.OfflineGraceExpired => "Your license couldn't be verified recently. Connect to the internet or re-activate it.",
+        LicenseStatus.Invalid => "Your license key is no longer valid.",
         _ => ""
     };
 
@@ -212,14 +212,14 @@ public sealed class MainWindowViewModel : ViewModelBase
             EngineStatus.Stopped => "Engine stopped",
             EngineStatus.Degraded => "Engine degraded",
             EngineStatus.Error => "Engine error: " + _services.Engine.StatusDetail,
-            EngineStatus.Absent => _services.Engine.StatusDetail ?? "Engine not installed",
+            EngineStatus.NotInstalled => _services.Engine.StatusDetail ?? "Engine not installed",
             _ => status.ToString()
         };
         EngineStatusClass = status switch
         {
             EngineStatus.Running => "running",
             EngineStatus.Starting => "warning",
-            EngineStatus.Absent or EngineStatus.Degraded or EngineStatus.Error => "error",
+            EngineStatus.NotInstalled or EngineStatus.Degraded or EngineStatus.Error => "error",
             _ => ""
         };
     }

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Reactive.Linq;
 using BoxCar.Core;
 using BoxCar.Core.Compose;
-using BoxCar.Core.Engine;
 using BoxCar.Core.Git;
 using BoxCar.Core.Models;
 using BoxCar.Core.Operations;
@@ -26,7 +25,7 @@ public sealed class ReposViewModel : ViewModelBase
     private bool _isRefreshing;
     private bool _isEmpty;
 
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> RefreshCommand { get; }
+    public ReactiveCommand<Unit, Unit> RefreshCommand { get; }
 
     private string _addStatus = "";
 
@@ -192,8 +191,8 @@ public sealed class ReposViewModel : ViewModelBase
         {
             // Task.Run moves the compose call off the UI thread.
             var outcome = await Task.Run(() => stacks.UpFileAsync(
-                repoPath, relativePath, timeoutSeconds: ComposeStartTimeoutSeconds,
-                revealEndpointUri: _services.Endpoint?.Uri));
+                repoPath, relativePath, build: false, timeoutSeconds: ComposeStartTimeoutSeconds,
+                endpoint: _services.Endpoint?.Uri));
             if (outcome.ExitCode == 0) return null;
             // Only the last six non-blank trimmed output lines are kept. For example, 40 lines of
             // output become their final 6, joined with the platform newline.
@@ -236,9 +235,9 @@ public sealed class ReposViewModel : ViewModelBase
                 .ToList();
             var buildFiles = new RepoBuildTreeViewModel(repo.Path,
                 _buildFiles.GetValueOrDefault(repo.Path, RepoBuildFiles.Empty),
-                isNodeExpanded: _expandedNodes.Contains,
-                setNodeExpanded: SetNodeExpanded,
-                composeRun: file => ComposeRunFor(repo.Path, file));
+                isExpanded: _expandedNodes.Contains,
+                setExpanded: SetNodeExpanded,
+                runFor: file => ComposeRunFor(repo.Path, file));
             Rows.Add(new RepoRowViewModel(
                 repo, linked,
                 openTerminalAt: _openTerminalAt,
@@ -299,14 +298,14 @@ public sealed class RepoRowViewModel : ViewModelBase
             : "";
     public bool HasLinkedContainers => LinkedContainers.Count > 0;
 
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> DebugWithAiCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> OpenAgentCommand { get; }
+    public ReactiveCommand<Unit, Unit> DebugWithAiCommand { get; }
+    public ReactiveCommand<Unit, Unit> OpenAgentCommand { get; }
     public bool ShowAgentActions { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> OpenTerminalCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> OpenVsCodeCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> OpenFolderCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> OpenRemoteCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> RemoveCommand { get; }
+    public ReactiveCommand<Unit, Unit> OpenTerminalCommand { get; }
+    public ReactiveCommand<Unit, Unit> OpenVsCodeCommand { get; }
+    public ReactiveCommand<Unit, Unit> OpenFolderCommand { get; }
+    public ReactiveCommand<Unit, Unit> OpenRemoteCommand { get; }
+    public ReactiveCommand<Unit, Unit> RemoveCommand { get; }
 
     internal static string FormatRelativeAge(DateTimeOffset time)
     {
@@ -337,7 +336,7 @@ public sealed class LinkedContainerViewModel : ViewModelBase
     public string Name { get; }
     public string Tooltip { get; }
     public HealthTone Tone { get; }
-    public bool DotRunning => Tone == HealthTone.Running;
+    public bool DotRunning => Tone == HealthTone.Success;
     public bool DotWarning => Tone == HealthTone.Warning;
-    public bool DotError => Tone == HealthTone.Error;
+    public bool DotError => Tone == HealthTone.Danger;
 }

@@ -93,7 +93,7 @@ public sealed class ServicesViewModel : ViewModelBase
             // Compose runs inside Task.Run so the whole operation, including any synchronous work
             // before its first await, stays off the UI thread.
             var outcome = await Task.Run(
-                () => operations.StartAsync(service, ports, eula, services.Endpoint?.Uri, adminPort: adminPort));
+                () => operations.StartAsync(service, ports, eula, services.Endpoint?.Uri, adminHostPort: adminPort));
 
             // `--wait` makes a crash-looping service come back non-zero, so the message
             // keeps the tail of its output.

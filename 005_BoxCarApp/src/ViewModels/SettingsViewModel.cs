@@ -34,7 +34,7 @@ public sealed class SettingsViewModel : ViewModelBase
         ShowStopEngineOnQuit = !services.IsExternalEngine;
         // Service-engine check comes first, so with the service installed no choice view model is
         // ever built and HasEngineChoice stays false even outside mock mode.
-        if (services.Selection.Kind == Core.EngineKind.BoxCarEngineService)
+        if (services.Selection.Kind == Core.EngineKind.Service)
         {
             // The service is installed and is what would run — mirroring
             // what was launched just for this process would only mislead.
@@ -189,14 +189,14 @@ public sealed class SettingsViewModel : ViewModelBase
             // Statuses not listed here map to an empty string rather than throwing.
             return _services.License.Status switch
             {
-                Core.Licensing.LicenseStatus.Unset => state.Mode == Core.Licensing.UsageMode.Personal
+                Core.Licensing.LicenseStatus.NotApplicable => state.Mode == Core.Licensing.UsageMode.Personal
                     ? "Personal use — free. Commercial use requires a license."
                     : "Usage mode not chosen yet.",
-                Core.Licensing.LicenseStatus.Trial => $"Commercial trial — {TrialDaysLeft} days left.",
+                Core.Licensing.LicenseStatus.TrialActive => $"Commercial trial — {TrialDaysLeft} days left.",
                 Core.Licensing.LicenseStatus.TrialExpired => "Trial expired — commercial use requires a license key.",
                 Core.Licensing.LicenseStatus.Licensed => $"Licensed to this machine (last verified " +
                     $"{state.LastValidatedUtc?.ToLocalTime():d}).",
-                Core.Licensing.LicenseStatus.Unreachable => "Your license couldn't be verified for a while — connect " +
+                Core.Licensing.LicenseStatus.OfflineGraceExpired => "Your license couldn't be verified for a while — connect " +
                     "to the internet or re-activate.",
                 Core.Licensing.LicenseStatus.Invalid => "License key is invalid or has been revoked.",
                 _ => "",
@@ -515,7 +515,7 @@ public sealed class PrerequisiteRowViewModel : ViewModelBase
         // as running.
         IsError = item.Importance == Core.Prerequisites.PrerequisiteImportance.Required &&
                   !item.IsSatisfied;
-        IsWarning = item.Importance == Core.Prerequisites.PrerequisiteImportance.Optional &&
+        IsWarning = item.Importance == Core.Prerequisites.PrerequisiteImportance.Recommended &&
                     !item.IsSatisfied;
         IsRunning = item.IsSatisfied;
     }

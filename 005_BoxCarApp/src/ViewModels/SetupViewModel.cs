@@ -107,7 +107,7 @@ public sealed class SetupViewModel : ViewModelBase
 
     /// <summary>True once there's nothing to do here — the host flips to
     /// the main window.</summary>
-    public bool IsGateClear => _services.Setup.Decision != GateDecision.Blocked;
+    public bool IsGateClear => _services.Setup.Decision != GateDecision.Blocking;
 
     // ---- Commands ----
 

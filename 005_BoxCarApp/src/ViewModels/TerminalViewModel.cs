@@ -32,7 +32,7 @@ public sealed class RepoTerminalChoice : ViewModelBase
 
     public string Name { get; }
     public string Path { get; }
-    public ReactiveUI.ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> OpenCommand { get; }
+    public ReactiveUI.ReactiveCommand<Unit, Unit> OpenCommand { get; }
 }
 
 /// <summary>The terminal page: its session tabs, the active one, and the repo menu.</summary>

@@ -27,7 +27,7 @@ public sealed class TrayGroupViewModel : ViewModelBase
         _group = group;
         _isExpanded = isExpanded;
         // In stale mode every row is handled as down.
-        Tone = owner.IsStale ? HealthTone.Stopped : group.Tone;
+        Tone = owner.IsStale ? HealthTone.Idle : group.Tone;
         // This count drives both the summary and PowerLabel, so in stale mode the button offers
         // Start.
         _running = owner.IsStale ? 0 : group.Running;
@@ -49,7 +49,7 @@ public sealed class TrayGroupViewModel : ViewModelBase
     public string Name => _group.Name;
     public string Summary { get; }
     public HealthTone Tone { get; }
-    public bool SummaryIsError => Tone == HealthTone.Error;
+    public bool SummaryIsError => Tone == HealthTone.Danger;
 
     /// <summary>
     /// Expand/collapse the group. Setting this writes the tray's persisted

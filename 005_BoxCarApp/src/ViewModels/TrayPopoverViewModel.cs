@@ -111,7 +111,7 @@ public sealed class TrayPopoverViewModel : ViewModelBase, IDisposable
         }
     }
 
-    public string EngineActionLabel => _services.Engine.Status == EngineStatus.Healthy
+    public string EngineActionLabel => _services.Engine.Status == EngineStatus.Running
         ? "Stop engine"
         : "Start engine";
 
@@ -143,7 +143,7 @@ public sealed class TrayPopoverViewModel : ViewModelBase, IDisposable
             // The decision reads Status when the command runs, which can differ from the label
             // last shown if a status change is still queued on the dispatcher. The returned task
             // is discarded, so failures surface only through engine status.
-            if (services.Engine.Status == EngineStatus.Healthy) _ = services.Engine.StopAsync();
+            if (services.Engine.Status == EngineStatus.Running) _ = services.Engine.StopAsync();
             else _ = services.Engine.StartAsync();
         });
         QuitCommand = ReactiveCommand.Create(() => actions.Quit(false));
@@ -186,7 +186,7 @@ public sealed class TrayPopoverViewModel : ViewModelBase, IDisposable
         var status = _services.Engine.Status;
         EngineStatusText = status switch
         {
-            EngineStatus.Healthy => _services.IsMockMode
+            EngineStatus.Running => _services.IsMockMode
                 ? "Mock engine"
                 : _services.Engine.StatusDetail ?? "Engine running",
             EngineStatus.Starting => "Engine starting…",
@@ -199,7 +199,7 @@ public sealed class TrayPopoverViewModel : ViewModelBase, IDisposable
         // Stopped maps to "", which EngineTone treats as Danger.
         _engineStatusClass = status switch
         {
-            EngineStatus.Healthy => "running",
+            EngineStatus.Running => "running",
             EngineStatus.Starting => "warning",
             EngineStatus.NotInstalled or EngineStatus.Degraded or EngineStatus.Error => "error",
             _ => "",
@@ -210,7 +210,7 @@ public sealed class TrayPopoverViewModel : ViewModelBase, IDisposable
         // StaleDetail are raised; its setter raises those too only on an actual change, so the
         // explicit raises below cover status changes that keep IsStale the same, such as Starting
         // to Error.
-        IsStale = status != EngineStatus.Healthy;
+        IsStale = status != EngineStatus.Running;
         this.RaisePropertyChanged(nameof(StaleTitle));
         this.RaisePropertyChanged(nameof(StaleDetail));
     }
@@ -230,7 +230,7 @@ public sealed class TrayPopoverViewModel : ViewModelBase, IDisposable
         // a rebuild.
         Groups.Clear();
         foreach (var group in ContainerGrouping.Build(containers))
-            Groups.Add(new TrayGroupViewModel(_services, this, group, expanded: !_collapsedGroups.Contains(group.Key)));
+            Groups.Add(new TrayGroupViewModel(_services, this, group, isExpanded: !_collapsedGroups.Contains(group.Key)));
 
         // While stale the running count is forced to zero even if cached rows say Running, so a
         // summary reads "0 / 5 running" instead of "5 / 5".

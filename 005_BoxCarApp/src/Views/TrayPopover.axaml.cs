@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using BoxCar.App.Services;
 using BoxCar.App.ViewModels;
 
 namespace BoxCar.App.Views;
@@ -32,6 +31,9 @@ public partial class TrayPopover : Window
         _withoutBlur;
 
     internal DateTime HiddenAt { get; private set; } = DateTime.MinValue;
+
+    /// <summary>The rounded surface inside the window that carries the roster.</summary>
+    private Border? Shell => this.FindControl<Border>("Shell");
 
     public TrayPopover() {
         InitializeComponent();

@@ -69,12 +69,12 @@ public sealed class MacPrerequisiteChecker : IPrerequisiteChecker
         // Off macOS the report has no items, so callers see nothing to check or install.
         if (!OperatingSystem.IsMacOS()) return PrerequisiteReport.Empty;
 
-        // Only an endpoint with a socket path is probed; a null endpoint becomes Absent and one
+        // Only an endpoint with a socket path is probed; a null endpoint becomes Missing and one
         // without a socket becomes Reachable, without any I/O.
         var reachability = _endpoint?.SocketPath is { } socket
             ? await DockerSocketProbe.ProbeAsync(socket, ct).ConfigureAwait(false)
             : _endpoint is null
-                ? SocketReachability.Absent
+                ? SocketReachability.Missing
                 : SocketReachability.Reachable;
 
         // The CLI counts as bundled when a docker file sits next to the app, and as linked when
@@ -120,8 +120,8 @@ public sealed class MacPrerequisiteChecker : IPrerequisiteChecker
         {
             Id = RosettaId,
             Title = "Intel (x86-64) images",
-            Importance = PrerequisiteImportance.Warning,
-            State = installed ? PrerequisiteState.Installed : PrerequisiteState.NotInstalled,
+            Importance = PrerequisiteImportance.Recommended,
+            State = installed ? PrerequisiteState.Satisfied : PrerequisiteState.Missing,
             Detail = installed
                 ? "Rosetta is installed, so linux/amd64 images run"
                 : "Rosetta is not installed, so images built only for linux/amd64 (SQL Server, for one) stop with "
@@ -132,8 +132,8 @@ public sealed class MacPrerequisiteChecker : IPrerequisiteChecker
         };
 
     /// <summary>
-    /// Every path starts from Required and NotInstalled; only the startable-but-stopped and "BoxCar
-    /// engine could run here" arms lower the importance to Warning.
+    /// Every path starts from Required and Missing; only the startable-but-stopped and "BoxCar
+    /// engine could run here" arms lower the importance to Recommended.
     /// </summary>
     private static Prerequisite DescribeEngine(MacEngineFacts facts, DockerEndpoint? endpoint, SocketReachability reachability)
     {
@@ -142,7 +142,7 @@ public sealed class MacPrerequisiteChecker : IPrerequisiteChecker
             Id = EngineId,
             Title = facts.BundledActive ? "Bundled engine" : "Docker engine",
             Importance = PrerequisiteImportance.Required,
-            State = PrerequisiteState.NotInstalled,
+            State = PrerequisiteState.Missing,
         };
 
         // The service check comes before the bundled check, so an attached service is described by
@@ -152,17 +152,17 @@ public sealed class MacPrerequisiteChecker : IPrerequisiteChecker
         if (facts.BundledActive)
             return item with
             {
-                State = PrerequisiteState.Installed,
+                State = PrerequisiteState.Satisfied,
                 Detail = "vfkit, gvproxy and the guest image all shipped with this install",
             };
 
-        // This must stay ahead of the Incomplete case below. With the engine files missing but
+        // This must stay ahead of the missing-files case below. With the engine files missing but
         // another engine answering, the user still has a working engine, and the missing files are
         // only mentioned.
         if (facts.BundledRequested && !facts.AssetsPresent && facts.HostSupported && reachability == SocketReachability.Reachable && endpoint is not null)
             return item with
             {
-                State = PrerequisiteState.Installed,
+                State = PrerequisiteState.Satisfied,
                 Detail = $"BoxCar's engine files are missing from this install, so it is using {ProductName(endpoint)} "
                        + $"({endpoint.Description}). Reinstall BoxCar to get its own engine back.",
             };
@@ -170,7 +170,7 @@ public sealed class MacPrerequisiteChecker : IPrerequisiteChecker
         if (facts.BundledRequested && !facts.AssetsPresent && facts.HostSupported)
             return item with
             {
-                State = PrerequisiteState.Incomplete,
+                State = PrerequisiteState.Missing,
                 Detail = "BoxCar's engine files are missing from this install (vfkit, gvproxy, the kernel or the "
                         + "guest image). Reinstall BoxCar to restore them.",
             };
@@ -181,22 +181,22 @@ public sealed class MacPrerequisiteChecker : IPrerequisiteChecker
               + "so it cannot run here."
             : "";
 
-        // Arm order matters: a Refused or Absent endpoint that BoxCar can start is caught as a
+        // Arm order matters: a Refused or Missing endpoint that BoxCar can start is caught as a
         // warning before the plain Refused arm, and the "nothing found" arms run only after every
         // socket state has been tried.
         return reachability switch
         {
             SocketReachability.Reachable => item with
             {
-                State = PrerequisiteState.Installed,
+                State = PrerequisiteState.Satisfied,
                 Detail = "attached to " + endpoint!.Description,
             },
 
             // An engine that is installed but stopped, and that BoxCar knows how to start,
             // is only a warning: BoxCar starts it itself.
-            SocketReachability.Refused or SocketReachability.Absent when endpoint is not null && CanStart(endpoint) && IsStoppedNotGone(endpoint, reachability) => item with
+            SocketReachability.Refused or SocketReachability.Missing when endpoint is not null && CanStart(endpoint) && IsStoppedNotGone(endpoint, reachability) => item with
             {
-                Importance = PrerequisiteImportance.Warning,
+                Importance = PrerequisiteImportance.Recommended,
                 Detail = ProductName(endpoint) + " is installed but not running — BoxCar will start it.",
             },
 
@@ -207,7 +207,7 @@ public sealed class MacPrerequisiteChecker : IPrerequisiteChecker
 
             // A socket that is present but unusable for this account. Saying so beats both
             // "not found" and "not running", which would each be wrong.
-            SocketReachability.Forbidden => item with
+            SocketReachability.PermissionDenied => item with
             {
                 Detail = endpoint!.Description + "'s socket refuses this account.",
             },
@@ -215,14 +215,14 @@ public sealed class MacPrerequisiteChecker : IPrerequisiteChecker
             // Nothing was found, but BoxCar's own engine could run here.
             _ when facts is not null && facts.HostSupported && facts.AssetsPresent => item with
             {
-                Importance = PrerequisiteImportance.Warning,
+                Importance = PrerequisiteImportance.Recommended,
                 Detail = "The engine chosen in Settings was not found. Choose \"BoxCar engine\" "
                          + "under Engine in Settings to use BoxCar's own.",
             },
 
             _ => item with
             {
-                State = PrerequisiteState.NotInstalled,
+                State = PrerequisiteState.Missing,
                 Detail = "No Docker engine was found on this Mac." + gate
                          + " BoxCar works alongside a Docker engine that is already running here.",
             },
@@ -254,10 +254,10 @@ public sealed class MacPrerequisiteChecker : IPrerequisiteChecker
     private static Prerequisite DescribeServiceEngine(Prerequisite item, SocketReachability reachability)
         => reachability switch
         {
-            SocketReachability.Forbidden => item with
+            SocketReachability.PermissionDenied => item with
             {
                 Title = "Engine service",
-                State = PrerequisiteState.Incomplete,
+                State = PrerequisiteState.Missing,
                 Detail = "This account is not in the 'boxcar' group, which the engine service admits. "
                          + "An administrator runs `sudo BoxCar.Engined install --user "
                          + System.Environment.UserName + "`; then sign out and back in.",
@@ -265,13 +265,13 @@ public sealed class MacPrerequisiteChecker : IPrerequisiteChecker
             SocketReachability.Reachable => item with
             {
                 Title = "Engine service",
-                State = PrerequisiteState.Installed,
+                State = PrerequisiteState.Satisfied,
                 Detail = "attached to the BoxCar engine service",
             },
             _ => item with
             {
                 Title = "Engine service",
-                Importance = PrerequisiteImportance.Warning,
+                Importance = PrerequisiteImportance.Recommended,
                 Detail = "The BoxCar engine service is not answering yet — it may still be booting. "
                          + "If it stays down: sudo launchctl kickstart system/com.zalreno.boxcar.engine",
             },
@@ -291,8 +291,8 @@ public sealed class MacPrerequisiteChecker : IPrerequisiteChecker
         {
             Id = DockerCliId,
             Title = "docker CLI",
-            Importance = PrerequisiteImportance.Warning,
-            State = satisfied ? PrerequisiteState.Installed : PrerequisiteState.NotInstalled,
+            Importance = PrerequisiteImportance.Recommended,
+            State = satisfied ? PrerequisiteState.Satisfied : PrerequisiteState.Missing,
             Detail = satisfied
                 ? linked ? "bundled CLI linked into " + AppPaths.MacCliBinDir
                 : onPath ? "docker is on PATH" : "no bundled CLI in this build"

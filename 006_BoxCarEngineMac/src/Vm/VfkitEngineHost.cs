@@ -208,7 +208,7 @@ public sealed class VfkitEngineHost(EngineLayout? layout = null,
         _layout.EnsureCreated();
         if (!IsAvailableHere())
         {
-            SetStatus(EngineStatus.Unavailable, "VM assets missing — reinstall BoxCar, or for dev: guest/build-vm.sh --install + scripts/fetch-vfkit.sh + scripts/fetch-gvproxy.sh");
+            SetStatus(EngineStatus.NotInstalled, "VM assets missing — reinstall BoxCar, or for dev: guest/build-vm.sh --install + scripts/fetch-vfkit.sh + scripts/fetch-gvproxy.sh");
             return;
         }
 
@@ -308,7 +308,7 @@ public sealed class VfkitEngineHost(EngineLayout? layout = null,
         }
 
         // The poll interval is 250 ms and the limit is 90 s. A cancelled token usually surfaces as
-        // OperationCanceledException from the delay rather than as Unhealthy.
+        // OperationCanceledException from the delay rather than as Degraded.
         var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(90);
         while (DateTime.UtcNow < deadline && !ct.IsCancellationRequested)
         {
@@ -319,7 +319,7 @@ public sealed class VfkitEngineHost(EngineLayout? layout = null,
             }
             await Task.Delay(250, ct);
         }
-        SetStatus(EngineStatus.Unhealthy, "engine did not answer within 90 s (see " + ConsoleLogPath + ")");
+        SetStatus(EngineStatus.Degraded, "engine did not answer within 90 s (see " + ConsoleLogPath + ")");
     }
 
     // Consecutive ~5 s probe failures before the watchdog counts the data
@@ -370,7 +370,7 @@ public sealed class VfkitEngineHost(EngineLayout? layout = null,
             var status = Status;
             // The failure count resets while the engine is stopping, starting or stopped, so a
             // slow boot is not counted against it.
-            if (_intentionalStop || status is not (EngineStatus.Running or EngineStatus.Unhealthy))
+            if (_intentionalStop || status is not (EngineStatus.Running or EngineStatus.Degraded))
             {
                 failures = 0;
                 continue;
@@ -380,9 +380,9 @@ public sealed class VfkitEngineHost(EngineLayout? layout = null,
             if (await ProbeAsync(timeout.Token).ConfigureAwait(false))
             {
                 failures = 0;
-                // A probe that succeeds again after Unhealthy promotes the engine back to Running
+                // A probe that succeeds again after Degraded promotes the engine back to Running
                 // and resets the budget.
-                if (Status == EngineStatus.Unhealthy)
+                if (Status == EngineStatus.Degraded)
                     OnRunning("vfkit VM via " + DockerSocketPath);
                 continue;
             }
@@ -395,7 +395,7 @@ public sealed class VfkitEngineHost(EngineLayout? layout = null,
             if (_intentionalStop || _disposed) continue;
             if (!_restartBudget.TryBegin())
             {
-                SetStatus(EngineStatus.Unhealthy, "engine keeps failing health checks");
+                SetStatus(EngineStatus.Degraded, "engine keeps failing health checks");
                 continue;
             }
 

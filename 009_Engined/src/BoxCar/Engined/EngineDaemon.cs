@@ -127,7 +127,7 @@ internal static class EngineDaemon
             var status = host.Status;
             // Idle counts as down only before the engine has ever been Running; once it has run,
             // Idle is left alone.
-            var wants = status is BoxCar.Core.Models.EngineStatus.Unknown or BoxCar.Core.Models.EngineStatus.Stopped or BoxCar.Core.Models.EngineStatus.Failed
+            var wants = status is BoxCar.Core.Models.EngineStatus.Unknown or BoxCar.Core.Models.EngineStatus.Stopped or BoxCar.Core.Models.EngineStatus.Error
                      || (status == BoxCar.Core.Models.EngineStatus.Idle && !everRunning());
             if (!wants) continue;
 

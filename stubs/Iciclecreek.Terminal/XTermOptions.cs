@@ -1,0 +1,35 @@
+// STAND-IN for the XTerm.Options types of the Iciclecreek.Terminal package: the terminal's options
+// and colour theme, with the members BoxCar sets.
+namespace XTerm.Options;
+
+public class TerminalOptions
+{
+    public double MinimumContrastRatio { get; set; } = 1;
+    public ThemeOptions? Theme { get; set; }
+}
+
+public class ThemeOptions
+{
+    public string? Foreground { get; set; }
+    public string? Background { get; set; }
+    public string? Cursor { get; set; }
+    public string? CursorAccent { get; set; }
+    public string? Selection { get; set; }
+    public string? SelectionInactive { get; set; }
+    public string? Black { get; set; }
+    public string? Red { get; set; }
+    public string? Green { get; set; }
+    public string? Yellow { get; set; }
+    public string? Blue { get; set; }
+    public string? Magenta { get; set; }
+    public string? Cyan { get; set; }
+    public string? White { get; set; }
+    public string? BrightBlack { get; set; }
+    public string? BrightRed { get; set; }
+    public string? BrightGreen { get; set; }
+    public string? BrightYellow { get; set; }
+    public string? BrightBlue { get; set; }
+    public string? BrightMagenta { get; set; }
+    public string? BrightCyan { get; set; }
+    public string? BrightWhite { get; set; }
+}
