@@ -22,9 +22,9 @@ internal static class ContainerCommands
         root.Subcommands.Add(Networks(ctx));
         root.Subcommands.Add(Logs(ctx));
         root.Subcommands.Add(Inspect(ctx));
-        root.Subcommands.Add(Lifecycle(ctx, "start", "Start a stopped container.", ctx.Engine.StartAsync));
-        root.Subcommands.Add(Lifecycle(ctx, "stop", "Stop a running container.", ctx.Engine.StopAsync));
-        root.Subcommands.Add(Lifecycle(ctx, "restart", "Restart a container.", ctx.Engine.RestartAsync));
+        root.Subcommands.Add(Lifecycle(ctx, "start", "Start a stopped container.", (id, ct) => ctx.Engine.StartAsync(id, ct)));
+        root.Subcommands.Add(Lifecycle(ctx, "stop", "Stop a running container.", (id, ct) => ctx.Engine.StopAsync(id, ct)));
+        root.Subcommands.Add(Lifecycle(ctx, "restart", "Restart a container.", (id, ct) => ctx.Engine.RestartAsync(id, ct)));
         root.Subcommands.Add(Exec(ctx));
         root.Subcommands.Add(Stats(ctx));
         root.Subcommands.Add(Events(ctx));

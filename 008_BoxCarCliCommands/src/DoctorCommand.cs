@@ -88,7 +88,7 @@ internal static class DoctorCommand
                 ctx.Out.WriteLine();
                 Output.WriteTable(ctx.Out,
                     new[] { "CHECK", "STATE", "DETAIL" },
-                    report.Items.Select(i => (IReadOnlyList<string>)new[] { i.Title + (i.Importance == PrerequisiteImportance.Optional ? " (optional)" : ""), i.State.ToString().ToLowerInvariant(), i.Detail }));
+                    report.Items.Select(i => (IReadOnlyList<string>)new[] { i.Title + (i.Importance == PrerequisiteImportance.Recommended ? " (optional)" : ""), i.State.ToString().ToLowerInvariant(), i.Detail }));
                 // Only unmet checks that carry a manual command get a fix hint; unmet ones without
                 // a command appear only in the table.
                 foreach (var item in report.Unmet.Where(i => i.ManualCommand is not null))
@@ -116,14 +116,14 @@ internal static class DoctorCommand
             ? new BoxCar.Engine.Windows.Prerequisites.WindowsPrerequisiteChecker(null, null)
             : new ExternalEnginePrerequisiteChecker(headless.Endpoint);
         if (OperatingSystem.IsMacOS()) return new BoxCar.Engine.Mac.Prerequisites.MacPrerequisiteChecker(
-            colimaIsDefault: headless.Kind == EngineKind.Colima,
-            expectedEndpoint: headless.Endpoint,
-            // When the engine is Docker Desktop, its absence gates a
-            // from-scratch user exactly like colima's does.
-            dockerDesktopRequired: headless.Kind == EngineKind.Desktop,
+            bundledEngineActive: headless.Kind == EngineKind.Bundled,
+            endpoint: headless.Endpoint,
+            // An attached engine service is judged by its own
+            // reachability, not by the bundled engine's files.
+            serviceAttached: headless.Kind == EngineKind.Service,
             // Never check for (or offer to install) a tool the persisted
             // choice isn't using.
-            colimaRelevant: EngineSelection.Effective(settings) == "bundled");
+            bundledRequested: EngineSelection.Effective(settings) == "bundled");
         if (OperatingSystem.IsLinux()) return new LinuxPrerequisiteChecker(headless.Endpoint);
         return new NullPrerequisiteChecker();
     }
