@@ -138,6 +138,7 @@ public sealed class MainWindowViewModel : ViewModelBase
                 "Settings" => Settings,
                 _ => Containers,
             };
+            if (CurrentSection == Services) Services.OnActivated();
             // The Is*Active flags read the backing field, so each must be raised by hand after a
             // change.
             this.RaisePropertyChanged(nameof(IsContainersActive));

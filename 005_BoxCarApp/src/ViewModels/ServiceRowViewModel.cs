@@ -293,7 +293,7 @@ public sealed class ServiceRowViewModel : ViewModelBase
     }
 
     private static int? HostPortOf(IEnumerable<ContainerInfo> containers, int containerPort) =>
-        containers.SelectMany(c => c.Ports).FirstOrDefault(p => p.PublicPort == containerPort)?.PublicPort;
+        containers.SelectMany(c => c.Ports).FirstOrDefault(p => p.PrivatePort == containerPort)?.PublicPort;
 
     private async Task ShowConnectionAsync(int hostPort, int? adminPort)
     {
