@@ -32,7 +32,7 @@ public static class McpRegistration
             // projects; moving either project or changing the target framework breaks this path.
             var candidate = Path.GetFullPath(Path.Combine(
                 AppContext.BaseDirectory, "..", "..", "..", "..",
-                "BoxCar.Mcp", "bin", config, "net10.0", exe));
+                "004_Mcp", "bin", config, "net10.0", exe));
             if (File.Exists(candidate))
             {
                 return candidate;

@@ -23,8 +23,8 @@ namespace BoxCar.App;
 /// </summary>
 public sealed class AppServices : IDisposable
 {
-    public SettingsStore Settings { get; }
-    public ILicenseService License { get; }
+    public SettingsStore Settings { get; init; }
+    public ILicenseService License { get; init; }
     public GitRepoService GitRepos { get; }
     public ISecretStore Secrets { get; }
     public GitProviderService GitProviders { get; }
