@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -15,12 +16,12 @@ public partial class CloneRepoDialog : Window
     {
         var button = new Button();
         button.Classes.Add("seg");
-        // The "on" class tracks the item's IsSelected.
-        button.BindClass("on", new Binding("IsSelected"), null);
+        // The "on" class tracks the item's IsChecked.
+        button.BindClass("on", new Binding("IsChecked"), null);
         button.Click += OnSourceClick;
-        // The button's own DataContext is the source item, so IsIdle is read from the window's
+        // The button's own DataContext is the source item, so CanEdit is read from the window's
         // DataContext; every segment is disabled while the dialog is busy.
-        button.Bind(Button.IsEnabledProperty, new Binding("DataContext.IsIdle")
+        button.Bind(Button.IsEnabledProperty, new Binding("DataContext.CanEdit")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) },
         });

@@ -1,4 +1,5 @@
 using System;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Shapes;
@@ -10,7 +11,7 @@ namespace BoxCar.App.Views;
 
 public partial class CloneRepoDialog : Window
 {
-    private partial class XamlClosure_6
+    private static class RepoRowTemplate
     {
         public static object Build_5(IServiceProvider provider)
         {
@@ -63,7 +64,7 @@ public partial class CloneRepoDialog : Window
 
             // Owner and name are runs in one TextBlock, so trimming applies to the combined text.
             var ownerRun = new Run();
-            ownerRun.Bind(Run.TextProperty, new ReflectionBindingExtension("Owner").ProvideValue(provider));
+            ownerRun.Bind(Run.TextProperty, new ReflectionBindingExtension("OwnerPrefix").ProvideValue(provider));
             ownerRun.Bind(TextElement.ForegroundProperty, new DynamicResourceExtension("Brush.Text.Muted").ProvideValue(provider));
             ownerRun.FontWeight = FontWeight.Medium;
             title.Inlines.Add(ownerRun);
@@ -95,19 +96,19 @@ public partial class CloneRepoDialog : Window
             meta.Children.Add(updated);
             updated.Classes.Add("mono");
             updated.Classes.Add("muted");
-            updated.Bind(TextBlock.TextProperty, new ReflectionBindingExtension("UpdatedText").ProvideValue(provider));
+            updated.Bind(TextBlock.TextProperty, new ReflectionBindingExtension("Meta").ProvideValue(provider));
             updated.Bind(TextBlock.FontSizeProperty, new DynamicResourceExtension("Font.Size.Micro").ProvideValue(provider));
             updated.VerticalAlignment = VerticalAlignment.Center;
 
             var badge = new Border();
             meta.Children.Add(badge);
             badge.Classes.Add("vis");
-            // The "priv" class and the VisibilityText label are bound separately.
+            // The "priv" class and the Visibility label are bound separately.
             badge.BindClass("priv", new ReflectionBindingExtension("IsPrivate").ProvideValue(provider), null);
 
             var badgeText = new TextBlock();
             badge.Child = badgeText;
-            badgeText.Bind(TextBlock.TextProperty, new ReflectionBindingExtension("VisibilityText").ProvideValue(provider));
+            badgeText.Bind(TextBlock.TextProperty, new ReflectionBindingExtension("Visibility").ProvideValue(provider));
 
             return grid;
         }

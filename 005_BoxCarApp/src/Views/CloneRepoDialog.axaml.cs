@@ -1,9 +1,11 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using BoxCar.App.ViewModels;
@@ -15,6 +17,13 @@ public partial class CloneRepoDialog : Window
     public CloneRepoDialog()
     {
         InitializeComponent();
+        // The source segments, repository rows and scope chips are built in code; the row
+        // builder's markup extensions read a XAML service provider, so it gets a root one.
+        SourcesList.ItemTemplate = new FuncDataTemplate<SourceOptionViewModel>((_, _) => BuildSourceButton());
+        var services = XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null);
+        RepoList.ItemTemplate = new FuncDataTemplate<RemoteRepoRowViewModel>((_, _) => (Control)RepoRowTemplate.Build_5(services));
+        ScopesList.ItemsPanel = ScopesPanelTemplate;
+        ScopesList.ItemTemplate = ScopeItemTemplate;
 
         Opened += async (_, _) =>
         {
