@@ -50,6 +50,10 @@ public sealed class TerminalViewModel : ViewModelBase
         if (!services.IsMockMode)
         {
             var endpoint = services.Endpoint;
+            // Shells and docker exec sessions inherit the app's environment, so this is the engine
+            // their docker commands reach.
+            if (endpoint is not null)
+                Environment.SetEnvironmentVariable("DOCKER_HOST", DockerCliLocator.HostValue(endpoint.Uri));
             hint = endpoint is not null
                 ? $"DOCKER_HOST is set to {endpoint.Uri} — docker commands hit the {endpoint.Description}."
                 : "No engine endpoint found — docker commands use your own configuration.";

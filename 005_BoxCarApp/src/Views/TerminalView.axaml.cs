@@ -91,7 +91,9 @@ public partial class TerminalView : UserControl
         // Launch happens after parenting so the shell starts with the control already in the
         // visual tree; EnsureLaunched is called on every attach.
         session.EnsureLaunched();
-        control.Focus();
+        // Posted: on the view's own attach the host's children are not in the tree yet, and a
+        // control outside the tree cannot take focus.
+        Dispatcher.UIThread.Post(() => control.Focus(), DispatcherPriority.Loaded);
         // Control was just (re-)attached: the terminal may not have realized the
         // size/theme yet. Re-apply once layout has finished.
         Dispatcher.UIThread.Post(session.ReapplyTheme,

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace BoxCar.App.Views;
-
-public partial class ContainerDetailView : UserControl
-{
-}

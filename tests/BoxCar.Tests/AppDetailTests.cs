@@ -1,0 +1,118 @@
+using System.Reactive.Linq;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Threading;
+using BoxCar.App;
+using BoxCar.App.ViewModels;
+using Iciclecreek.Terminal;
+
+namespace BoxCar.Tests;
+
+/// <summary>The container detail pane's jobs through its view model, over the real engine.</summary>
+public sealed class AppDetailTests : IDisposable
+{
+    private readonly AppServices _services = new();
+    private readonly string _id = Guid.NewGuid().ToString("N")[..8];
+
+    public void Dispose()
+    {
+        EngineCli.RemoveLabelled($"boxcar.test={_id}");
+        _services.Dispose();
+    }
+
+    /// <summary>View-model state is made, changed and read on the UI thread, as in the app.</summary>
+    private static async Task<T> Ui<T>(Func<T> job) => await Dispatcher.UIThread.InvokeAsync(job);
+    private static async Task Ui(Action job) => await Dispatcher.UIThread.InvokeAsync(job);
+
+    private static async Task<T> Eventually<T>(Func<T?> probe) where T : class
+    {
+        for (var i = 0; i < 200; i++, await Task.Delay(50))
+            if (await Ui(probe) is { } found) return found;
+        throw new TimeoutException("the detail pane never showed it");
+    }
+
+    private async Task<ContainerDetailViewModel> Detail(string script)
+    {
+        var id = EngineCli.Docker("run", "-d", "--stop-timeout", "1", "--name", $"detail-{_id}", "-l", $"boxcar.test={_id}", "local/busybox:1", "sh", "-c", script);
+        await _services.Store.ReconcileAsync();
+        var info = _services.Store.Containers.Items.Single(c => c.Id == id);
+        return await Ui(() => new ContainerDetailViewModel(_services, info, new AgentHandoff(_services, new TerminalViewModel(_services), () => { })));
+    }
+
+    [EngineFact]
+    public async Task Logs_stream_live_inspect_loads_on_its_tab_and_the_stats_series_fill()
+    {
+        using var vm = await Detail("echo first; sleep 2; echo later; sleep 600");
+        await Eventually(() => vm.LogLines.FirstOrDefault(l => l.Text == "later"));
+        Assert.Equal("first", vm.LogLines[0].Text);
+
+        Assert.Equal("", vm.InspectJson);
+        await Ui(() => vm.SelectedTabIndex = 1);
+        var json = await Eventually(() => vm.InspectJson is { Length: > 0 } text ? text : null);
+        Assert.Equal(vm.Info.Id, JsonDocument.Parse(json).RootElement.GetProperty("Id").GetString());
+
+        await Eventually(() => vm.ChartSeries.All(s => s.Values.Count >= 2) ? vm : null);
+        Assert.EndsWith("%", vm.Cpu.ValueText);
+    }
+
+    [EngineFact]
+    public async Task Files_list_the_root_open_a_folder_and_preview_a_text_file()
+    {
+        using var vm = await Detail("echo greeting > /etc/motd; sleep 600");
+        await Ui(() => vm.SelectedTabIndex = 4);
+        var etc = await Eventually(() => vm.Files.Entries.FirstOrDefault(e => e.Name == "etc"));
+        Assert.True(etc.IsDirectory);
+
+        await Ui(() => etc.OpenCommand.Execute().Subscribe());
+        var motd = await Eventually(() => vm.Files.Entries.FirstOrDefault(e => e.Name == "motd"));
+        Assert.Equal(("/etc", "9 B"), (vm.Files.CurrentPath, motd.SizeText));
+
+        await Ui(() => motd.OpenCommand.Execute().Subscribe());
+        await Eventually(() => vm.Files.PreviewText == "greeting\n" ? vm : null);
+        Assert.Equal("/etc/motd", vm.Files.PreviewPath);
+    }
+
+    [EngineFact]
+    public async Task The_terminal_tab_runs_a_shell_in_the_container_on_a_pty_and_reports_its_exit()
+    {
+        using var vm = await Detail("sleep 600");
+        var (session, control, screen) = await Ui(() =>
+        {
+            vm.EnsureTerminalSession();
+            var control = vm.TerminalSession!.GetOrCreateControl();
+            vm.TerminalSession.EnsureLaunched();
+            return (vm.TerminalSession, control, (SelectableTextBlock)((TerminalView)control.Content!).Content!);
+        });
+        Task Type(string text) => Ui(() => control.RaiseEvent(new TextInputEventArgs { RoutedEvent = InputElement.TextInputEvent, Text = text }));
+
+        await Eventually(() => screen.Text?.Contains('#') == true ? screen : null);
+        await Type("[ -t 0 ] && echo tty-$((6*7))\r");
+        await Eventually(() => screen.Text?.Contains("\ntty-42") == true ? screen : null);
+
+        await Type("exit 3\r");
+        await Eventually(() => session.IsExited ? session : null);
+        Assert.Equal("Shell exited (code 3).", session.StatusText);
+    }
+}
+
+/// <summary>
+/// The app's UI thread for the tests: one thread owns Avalonia's dispatcher from the start and runs
+/// its loop, so what view models and controls post there runs, as in the app.
+/// </summary>
+internal static class UiThread
+{
+    [ModuleInitializer]
+    internal static void Start()
+    {
+        using var ready = new ManualResetEventSlim();
+        new Thread(() =>
+        {
+            _ = Dispatcher.UIThread;
+            ready.Set();
+            Dispatcher.UIThread.MainLoop(CancellationToken.None);
+        }) { IsBackground = true, Name = "UI" }.Start();
+        ready.Wait();
+    }
+}
