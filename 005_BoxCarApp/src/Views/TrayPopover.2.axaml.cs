@@ -94,6 +94,17 @@ public partial class TrayPopover : Avalonia.Controls.Window
         nameScope.Complete();
     }
 
+    /// <summary>The two themes come from TrayPopover.axaml, which keeps them under their own keys.</summary>
+    private ControlTheme CreateGroupToggleResource() => (ControlTheme)Resources["TrayGroupToggleTheme"]!;
+
+    private ControlTheme CreateDisclosureResource() => (ControlTheme)Resources["TrayDisclosureTheme"]!;
+
+    /// <summary>One group (TrayPopover.2.axaml) whose rows are built by BuildRow.</summary>
+    private Control CreateGroupItem() => new TrayGroupView
+    {
+        DataTemplates = { new FuncDataTemplate<TrayRowViewModel>((_, _) => TemplateBuilders.BuildRow(this)) },
+    };
+
     /// <summary>
     /// Styles are added in order. Where two selectors match the same control with equal
     /// specificity, the later one wins, so each state style comes after its base style.
@@ -647,12 +658,12 @@ public partial class TrayPopover : Avalonia.Controls.Window
         badge.Classes.Add("tray-badge");
         // The null! argument ends up in the parameter position of the BindClass overload that is
         // called.
-        badge.BindClass("success", new Binding("IsEngineHealthy"), null!);
-        badge.BindClass("warning", new Binding("IsEngineDegraded"), null!);
-        badge.BindClass("danger", new Binding("IsEngineFailed"), null!);
+        badge.BindClass("success", new Binding("SummarySuccess"), null!);
+        badge.BindClass("warning", new Binding("SummaryWarning"), null!);
+        badge.BindClass("danger", new Binding("SummaryDanger"), null!);
 
         var badgeText = new TextBlock { FontSize = 11.0 };
-        badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("RunningSummary"));
         badgeText.Classes.Add("mono");
         badge.Child = badgeText;
         grid.Children.Add(badge);
@@ -699,7 +710,7 @@ public partial class TrayPopover : Avalonia.Controls.Window
         // hidden it takes no space, and the popup height shrinks because of SizeToContent.
         var banner = new Border { BorderThickness = new Thickness(0.0, 0.0, 0.0, 1.0) };
         DockPanel.SetDock(banner, Dock.Top);
-        banner.Bind(Visual.IsVisibleProperty, new Binding("IsEngineStopped"));
+        banner.Bind(Visual.IsVisibleProperty, new Binding("IsStale"));
         banner.Bind(Border.BorderBrushProperty, Resource("Brush.Status.Warning.Subtle"));
 
         // The Panel overlays its children, so the wash fills behind the text grid as a tinted
@@ -728,7 +739,7 @@ public partial class TrayPopover : Avalonia.Controls.Window
             FontSize = 12.5,
             FontWeight = FontWeight.SemiBold
         };
-        bannerTitle.Bind(TextBlock.TextProperty, new Binding("EngineStoppedTitle"));
+        bannerTitle.Bind(TextBlock.TextProperty, new Binding("StaleTitle"));
         bannerTitle.Bind(TextBlock.ForegroundProperty, Resource("Brush.Status.Warning"));
         textStack.Children.Add(bannerTitle);
 
@@ -737,7 +748,7 @@ public partial class TrayPopover : Avalonia.Controls.Window
             FontSize = 11.5,
             TextWrapping = TextWrapping.Wrap
         };
-        bannerDetail.Bind(TextBlock.TextProperty, new Binding("EngineStoppedDetail"));
+        bannerDetail.Bind(TextBlock.TextProperty, new Binding("StaleDetail"));
         bannerDetail.Bind(TextBlock.ForegroundProperty, Resource("Brush.Text.Muted"));
         textStack.Children.Add(bannerDetail);
 
@@ -779,8 +790,10 @@ public partial class TrayPopover : Avalonia.Controls.Window
         var openButton = new Button();
         Grid.SetColumn(openButton, 0);
         openButton.Classes.Add("tray-footer");
-        openButton.Bind(ContentControl.ContentProperty, new Binding("OpenAppLabel"));
-        openButton.Bind(Button.CommandProperty, new Binding("OpenAppCommand"));
+        // Opening the app shows the main window on its roster, the Containers section.
+        openButton.Content = "Open BoxCar";
+        openButton.CommandParameter = "Containers";
+        openButton.Bind(Button.CommandProperty, new Binding("OpenSectionCommand"));
         grid.Children.Add(openButton);
 
         var quitStack = new StackPanel
@@ -832,7 +845,7 @@ public partial class TrayPopover : Avalonia.Controls.Window
             ItemsPanel = new FuncTemplate<Panel?>(CreateQuickLinksPanel),
             ItemTemplate = new FuncDataTemplate<string>((_, _) => CreateQuickLinkItem())
         };
-        links.Bind(ItemsControl.ItemsSourceProperty, new Binding("QuickLinks"));
+        links.Bind(ItemsControl.ItemsSourceProperty, new Binding("Sections"));
         stack.Children.Add(links);
 
         section.Child = stack;
@@ -850,7 +863,7 @@ public partial class TrayPopover : Avalonia.Controls.Window
         };
         // Opacity is bound to the whole scroll viewer, so the view model can dim the entire list
         // at once.
-        scrollViewer.Bind(Visual.OpacityProperty, new Binding("ContentOpacity"));
+        scrollViewer.Bind(Visual.OpacityProperty, new Binding("ListOpacity"));
 
         var groups = new ItemsControl
         {
@@ -861,4 +874,17 @@ public partial class TrayPopover : Avalonia.Controls.Window
         scrollViewer.Content = groups;
         return scrollViewer;
     }
+}
+
+/// <summary>A group of the tray popover: its header with the power button and group menu, over its rows.</summary>
+public partial class TrayGroupView : UserControl
+{
+    public TrayGroupView() => InitializeComponent();
+
+    // The group menu holds the popover open just as a row menu does.
+    private void OnRowMenuOpened(object? sender, EventArgs e) =>
+        (TopLevel.GetTopLevel(this) as TrayPopover)?.OnRowMenuOpened(sender, e);
+
+    private void OnRowMenuClosed(object? sender, EventArgs e) =>
+        (TopLevel.GetTopLevel(this) as TrayPopover)?.OnRowMenuClosed(sender, e);
 }

@@ -6,6 +6,10 @@ namespace BoxCar.App.Views;
 
 public partial class TrayPopover : Window
 {
+    private static Panel CreateQuickLinksPanel() => new WrapPanel();
+
+    private static Control CreateQuickLinkItem() => BuildChip();
+
     private static Button BuildChip()
     {
         var chip = new Button
@@ -16,7 +20,7 @@ public partial class TrayPopover : Window
         chip.Bind(ContentControl.ContentProperty, new Binding());
         // The chip's DataContext is its item, so the shared command comes from the enclosing
         // ItemsControl's DataContext.
-        chip.Bind(Button.CommandProperty, new Binding("DataContext.ChipCommand")
+        chip.Bind(Button.CommandProperty, new Binding("DataContext.OpenSectionCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {

@@ -10,44 +10,41 @@ public partial class TrayPopover : Window
 {
     private partial class TemplateBuilders
     {
-        public static object BuildHorizontalRowPanel(IServiceProvider services)
+        public static Panel BuildHorizontalRowPanel()
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
             return row;
         }
 
-        public static object BuildResetApproachButton(IServiceProvider services)
+        /// <summary>One published port: a link that opens it in the browser.</summary>
+        public static Control BuildPortButton()
         {
-            var resetBtn = new Button
+            var portBtn = new Button
             {
                 Classes = { "link", "mono" },
                 FontSize = 10,
             };
-            // Bindings resolve by name against the inherited DataContext at runtime, so renaming
-            // these view-model properties breaks them without any compile error.
-            resetBtn.Bind(ContentControl.ContentProperty, new Binding("ResetApproachLabel"));
-            resetBtn.Bind(Button.CommandProperty, new Binding("ResetApproachCommand"));
-            // When CanResetApproach is false the button stays disabled even if the command could
-            // run.
-            resetBtn.Bind(InputElement.IsEnabledProperty, new Binding("CanResetApproach"));
-            return resetBtn;
+            portBtn.Bind(ContentControl.ContentProperty, new Binding("Display"));
+            portBtn.Bind(Button.CommandProperty, new Binding("OpenCommand"));
+            portBtn.Bind(InputElement.IsEnabledProperty, new Binding("HasUrl"));
+            return portBtn;
         }
 
-        public static object BuildFormPanel(IServiceProvider services)
+        public static Panel BuildFormPanel()
         {
             var panel = new StackPanel { Spacing = 5 };
             return panel;
         }
 
-        public static object BuildPromptButton(IServiceProvider services)
+        public static Control BuildPromptButton()
         {
             var promptBtn = new Button
             {
                 Classes = { "tray-prompt" },
             };
-            // Resolves Text and RunCommand from each item's DataContext.
+            // Resolves Text and PickCommand from each item's DataContext.
             promptBtn.Bind(ContentControl.ContentProperty, new Binding("Text"));
-            promptBtn.Bind(Button.CommandProperty, new Binding("RunCommand"));
+            promptBtn.Bind(Button.CommandProperty, new Binding("PickCommand"));
             return promptBtn;
         }
     }

@@ -37,6 +37,7 @@ public partial class TrayPopover : Window
 
     public TrayPopover() {
         InitializeComponent();
+        BuildLayout();
         RequestBlur();
         ApplyTransparency();
         Deactivated += OnDeactivated;
@@ -58,12 +59,12 @@ public partial class TrayPopover : Window
     }
 
     /// <summary>Subscribed to each row's MenuFlyout; see MenuGate.</summary>
-    private void OnRowMenuOpened(object? sender, EventArgs e) {
+    internal void OnRowMenuOpened(object? sender, EventArgs e) {
         if (sender != null)
             (DataContext as TrayPopoverViewModel)?.MenuGate.Hold(sender);
     }
 
-    private void OnRowMenuClosed(object? sender, EventArgs e) {
+    internal void OnRowMenuClosed(object? sender, EventArgs e) {
         if (sender != null)
             (DataContext as TrayPopoverViewModel)?.MenuGate.Release(sender);
     }
@@ -141,7 +142,7 @@ public partial class TrayPopover : Window
     /// <summary>
     /// Stamps HiddenAt when a visible popover is hidden.
     /// </summary>
-    public void Hide() {
+    public new void Hide() {
         // Only a real visible-to-hidden change moves HiddenAt; hiding an already hidden popover
         // keeps the earlier time.
         if (IsVisible)
