@@ -118,7 +118,7 @@ async Task PumpGuestToClient(Socket guest, Socket client)
             var length = (int)BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(5, 4));
             // A declared length above 0x7FFFFFFF casts to a negative int, so this catches it along
             // with oversized frames and ends the pump.
-            if (length is < 0 or > MaxFrameLength) return;
+            if (length is < 0 or > MaxFrameLength) break;
             if (length > 0)
             {
                 var payload = new byte[length];
@@ -127,10 +127,13 @@ async Task PumpGuestToClient(Socket guest, Socket client)
             }
             // SessionClose only half-closes the client so it can still send.
             if (op == SessionClose) { client.Shutdown(SocketShutdown.Send); return; }
-            if (op == Abort) return;
+            if (op == Abort) break;
         }
     }
     catch { }
+    // An abort, an oversized frame or a dropped guest ends the session for the client too: it sees
+    // the end, and the client-to-guest pump wakes.
+    try { client.Shutdown(SocketShutdown.Both); } catch { }
 }
 
 async Task SendFrame(Socket socket, byte op, ReadOnlyMemory<byte> payload, byte[] header)

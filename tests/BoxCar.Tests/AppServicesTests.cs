@@ -32,7 +32,7 @@ public sealed class AppServicesTests : IDisposable
     }
 
     [EngineFact]
-    public async Task Start_writes_the_compose_file_brings_the_service_up_on_its_edited_ports_and_shows_the_connection()
+    public async Task Start_writes_the_compose_file_brings_the_service_up_on_its_edited_ports_shows_the_connection_and_locks_the_ports()
     {
         // No registry serves the image: a busybox that keeps running stands in under its name.
         EngineCli.Docker("create", "--name", $"src-{_id}", "-l", $"boxcar.test={_id}", "local/busybox:1");
@@ -48,6 +48,8 @@ public sealed class AppServicesTests : IDisposable
         var connection = await Eventually(() => row.Connection);
         var password = await _services.Secrets.GetAsync(ServiceOperations.SecretKey(Rabbit));
         Assert.Equal(($"amqp://boxcar:{password}@localhost:{_port}", "running"), (connection, row.StatusText));
+        // The engine read the ports at creation: the field now refuses input.
+        Assert.False(row.Ports[0].CanEdit);
     }
 
     [EngineFact]

@@ -8,7 +8,7 @@ namespace BoxCar.Tests;
 public class RelayTests
 {
     [Fact]
-    public async Task Relays_bytes_both_ways_and_keeps_the_other_direction_after_a_half_close()
+    public async Task Relays_bytes_both_ways_keeps_the_other_direction_after_a_half_close_and_ends_the_client_on_a_guest_abort()
     {
         var dir = Directory.CreateTempSubdirectory("relay").FullName;
         var listen = Path.Combine(dir, "listen.sock");
@@ -42,6 +42,13 @@ public class RelayTests
             // The guest's SessionClose ends the client's read side.
             await SendFrame(guest, 3, "");
             Assert.Equal(0, await client.ReceiveAsync(new byte[1]));
+
+            // A guest that aborts a session ends it for its client too.
+            using var aborted = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+            await aborted.ConnectAsync(new UnixDomainSocketEndPoint(listen));
+            using var abortingGuest = await guestListener.AcceptAsync();
+            await SendFrame(abortingGuest, 4, "");
+            Assert.Equal(0, await aborted.ReceiveAsync(new byte[1]).WaitAsync(TimeSpan.FromSeconds(5)));
         }
         finally
         {

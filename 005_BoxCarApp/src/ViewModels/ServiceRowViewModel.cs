@@ -141,9 +141,10 @@ public sealed class ServiceRowViewModel : ViewModelBase
 
     private void RefreshAdmin()
     {
-        // Every state setter calls this, so the admin port's editability and the derived flags
-        // follow each change.
+        // Every state setter calls this, so the ports' editability and the derived flags follow
+        // each change.
         if (AdminPort is not null) AdminPort.CanEdit = CanChangeAdmin && IncludeAdmin;
+        foreach (var port in Ports) port.CanEdit = !Service.FixedPorts && !Exists && !IsStarting;
         this.RaisePropertyChanged(nameof(AdminWanted));
         this.RaisePropertyChanged(nameof(ShowAdminOption));
         this.RaisePropertyChanged(nameof(CanChangeAdmin));
