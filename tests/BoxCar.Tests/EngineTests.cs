@@ -95,6 +95,15 @@ public class EngineTests
         Assert.Contains("unknown option '--bogus'", output);
     }
 
+    [Fact]
+    public async Task Setup_helper_logs_that_its_steps_are_windows_only_and_fails_without_steps()
+    {
+        var log = Path.GetTempFileName();
+        Assert.Equal(1, (await Engined($"--install --steps hvsock --log {log}", program: "BoxCar.FirstRunSetup")).Code);
+        Assert.Contains("Windows only", File.ReadAllText(log));
+        Assert.Equal(1, (await Engined($"--install --log {log}", program: "BoxCar.FirstRunSetup")).Code);
+    }
+
     [EngineFact]
     public async Task Engined_status_reports_registration_and_whether_the_system_engine_answers()
     {
@@ -176,9 +185,9 @@ public class EngineTests
     }
 
     /// <summary>Runs the engined; with <paramref name="setup"/>, in a private mount namespace with a fresh /var/run.</summary>
-    private static async Task<(int Code, string Output)> Engined(string args, string? setup = null)
+    private static async Task<(int Code, string Output)> Engined(string args, string? setup = null, string program = "BoxCar.Engined")
     {
-        var dll = Path.Combine(AppContext.BaseDirectory, "BoxCar.Engined.dll");
+        var dll = Path.Combine(AppContext.BaseDirectory, program + ".dll");
         string[] argv = setup is null
             ? ["dotnet", dll, .. args.Split(' ')]
             : ["unshare", "-m", "sh", "-c", $"mount -t tmpfs tmpfs /var/run && {setup} && exec dotnet '{dll}' {args}"];
