@@ -1,10 +1,14 @@
 using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
 using BoxCar.App;
+using BoxCar.App.Controls;
 using BoxCar.App.ViewModels;
 using Iciclecreek.Terminal;
 
@@ -44,9 +48,21 @@ public sealed class AppDetailTests : IDisposable
     [EngineFact]
     public async Task Logs_stream_live_inspect_loads_on_its_tab_and_the_stats_series_fill()
     {
-        using var vm = await Detail("echo first; sleep 2; echo later; sleep 600");
+        using var vm = await Detail(@"echo first; printf '\033[31mred\033[0m plain\n'; sleep 2; echo later; sleep 600");
         await Eventually(() => vm.LogLines.FirstOrDefault(l => l.Text == "later"));
         Assert.Equal("first", vm.LogLines[0].Text);
+
+        // The Logs tab shows a coloured line in its theme colour, with no escape codes.
+        var (text, red, want) = await Ui(() =>
+        {
+            var display = (TextBlock)vm.Lines[1].Display;
+            new Window { Content = display }.Show();
+            var runs = display.Inlines!.OfType<Run>().ToList();
+            return (string.Concat(runs.Select(r => r.Text)), runs[0].Foreground, display.FindResource(display.ActualThemeVariant, "Brush.Ansi.Red"));
+        });
+        Assert.Equal("red plain", text);
+        Assert.NotNull(red);
+        Assert.Same(want, red);
 
         Assert.Equal("", vm.InspectJson);
         await Ui(() => vm.SelectedTabIndex = 1);
@@ -99,7 +115,8 @@ public sealed class AppDetailTests : IDisposable
 
 /// <summary>
 /// The app's UI thread for the tests: one thread owns Avalonia's dispatcher from the start and runs
-/// its loop, so what view models and controls post there runs, as in the app.
+/// its loop, so what view models and controls post there runs, as in the app. Its first job sets
+/// Avalonia up headless with the app's own resources and styles, so a shown window finds the theme.
 /// </summary>
 internal static class UiThread
 {
@@ -114,5 +131,13 @@ internal static class UiThread
             Dispatcher.UIThread.MainLoop(CancellationToken.None);
         }) { IsBackground = true, Name = "UI" }.Start();
         ready.Wait();
+        // Posted, not awaited: it runs once this initializer has returned, before any test's work.
+        Dispatcher.UIThread.Post(() => AppBuilder.Configure<ThemeOnly>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).SetupWithoutStarting());
+    }
+
+    /// <summary>The desktop app without what it starts (services, tray, windows).</summary>
+    private sealed class ThemeOnly : BoxCar.App.App
+    {
+        public override void OnFrameworkInitializationCompleted() { }
     }
 }

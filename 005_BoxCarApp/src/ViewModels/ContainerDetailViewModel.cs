@@ -47,9 +47,11 @@ public sealed class ContainerDetailViewModel : ViewModelBase, IDisposable
     internal void AddLogLine(LogLine line)
     {
         LogLines.Add(line);
+        Lines.Add(new LogRow(line));
         while (LogLines.Count > MaxLogLines)
         {
             LogLines.RemoveAt(0);
+            Lines.RemoveAt(0);
         }
         // Only the first matching advice is kept; later lines are not checked once advice is set.
         if (!HasLogAdvice)
@@ -64,6 +66,8 @@ public sealed class ContainerDetailViewModel : ViewModelBase, IDisposable
     private const int FilesTab = 4;
 
     public ObservableCollection<LogLine> LogLines { get; } = new();
+    /// <summary>The Logs tab's rows, one for each of <see cref="LogLines"/>, in colour.</summary>
+    public ObservableCollection<LogRow> Lines { get; } = new();
     public StatsSeriesViewModel Cpu { get; } = new("CPU",
         "Brush.Chart.Series1", v => $"{v:F1}%", Percent, fixedMax: 100);
     public StatsSeriesViewModel Memory { get; } = new("Memory",
@@ -186,7 +190,7 @@ public sealed class ContainerDetailViewModel : ViewModelBase, IDisposable
             await foreach (var line in _services.Backend.StreamLogsAsync(
                 Info.Id, follow: true, tail: "500", ct))
             {
-                // Each line is appended on the UI thread because LogLines is bound to the view.
+                // Each line is appended on the UI thread because Lines is bound to the view.
                 var captured = line;
                 Avalonia.Threading.Dispatcher.UIThread.Post(() => AddLogLine(captured));
             }
@@ -196,7 +200,11 @@ public sealed class ContainerDetailViewModel : ViewModelBase, IDisposable
         {
             // Any other failure ends the stream with a marker line; there is no reconnect.
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                LogLines.Add(new LogLine("— log stream ended —", false, null)));
+            {
+                var ended = new LogLine("— log stream ended —", false, null);
+                LogLines.Add(ended);
+                Lines.Add(new LogRow(ended));
+            });
         }
     }
 
