@@ -14,7 +14,7 @@ public static class ContainerGrouping
     [
         ..containers
             .GroupBy(c => c.ComposeProject ?? "")
-            .OrderBy(g => g.Key == "" ? 1 : 0)
+            .OrderBy(g => g.Key == "" ? 0 : 1)
             .ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase)
             .Select(g =>
             {

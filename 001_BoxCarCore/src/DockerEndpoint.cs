@@ -18,8 +18,8 @@ public sealed record DockerEndpoint(Uri Uri, string Description)
 
         // unix://C:/... (Docker Desktop's own socket on Windows) parses past the drive:
         // "/C:/...". Re-root it, or every probe of that socket fails.
-        return path.Length >= 2 && path[1] == ':' && OperatingSystem.IsWindows()
-            ? Path.GetFullPath(path)
+        return path.Length >= 3 && path[2] == ':' && OperatingSystem.IsWindows()
+            ? Path.GetFullPath(path[1..])
             : path;
     }
 }

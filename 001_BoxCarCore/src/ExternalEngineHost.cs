@@ -138,8 +138,10 @@ public sealed class ExternalEngineHost : IEngineHost, IDisposable
                 SetStatus(EngineStatus.Running, $"{ProductName} via {_endpoint.Uri}");
                 return;
             }
-            // A cancelled token throws here, leaving the status at Starting.
-            await Task.Delay(500, ct).ConfigureAwait(false);
+            // A cancelled token throws here; the status goes back to Stopped so the probe loop
+            // reports the engine again.
+            try { await Task.Delay(500, ct).ConfigureAwait(false); }
+            catch (OperationCanceledException) { SetStatus(EngineStatus.Stopped, ProductName + " is not running"); throw; }
         }
         SetStatus(EngineStatus.Degraded, ProductName + " did not come up in time");
     }

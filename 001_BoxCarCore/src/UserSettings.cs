@@ -66,6 +66,7 @@ public sealed class SettingsStore
     private UserSettings _current = new();
     private (DateTime LastWriteTimeUtc, long Length) _stamp;
     private Exception? _lastSaveError;
+    private string? _normalizedChoice;
 
     /// <summary>
     /// Hands out the live instance, not a copy; edits made through it persist only when Save or
@@ -112,7 +113,11 @@ public sealed class SettingsStore
                 // Write through a temp file + move so a crash mid-write never leaves a half-written file.
                 Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
                 var tmp = _path + ".tmp";
-                File.WriteAllText(tmp, JsonSerializer.Serialize(_current, Options));
+                // A choice only normalized at load is written back blank, so Auto stays Auto.
+                var choice = _current.EngineChoice;
+                if (choice == _normalizedChoice) _current.EngineChoice = "";
+                try { File.WriteAllText(tmp, JsonSerializer.Serialize(_current, Options)); }
+                finally { _current.EngineChoice = choice; }
                 // The move replaces the target in one step, and a leftover .tmp from a crash is
                 // simply overwritten by the next save.
                 File.Move(tmp, _path, overwrite: true);
@@ -150,7 +155,7 @@ public sealed class SettingsStore
                 _current = JsonSerializer.Deserialize<UserSettings>(File.ReadAllText(_path), Options)
                            ?? (resetOnFailure ? new UserSettings() : _current);
                 // Normalize a blank engine choice to the one in effect, without writing it back.
-                if (_current.EngineChoice.Length == 0) _current.EngineChoice = EngineSelection.Effective(_current);
+                if (_current.EngineChoice.Length == 0) _current.EngineChoice = _normalizedChoice = EngineSelection.Effective(_current);
             }
         }
         catch

@@ -15,7 +15,7 @@ if (args.Length != 2 && !groupAccess)
 
 var listenPath = args[0];
 var framedPath = args[1];
-Directory.CreateDirectory(Path.GetDirectoryName(listenPath)!);
+Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(listenPath))!);
 // Removes a stale socket file left by a previous run, which would make Bind fail.
 File.Delete(listenPath);
 var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);

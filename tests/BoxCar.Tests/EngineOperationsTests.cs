@@ -28,6 +28,13 @@ public class EngineOperationsTests
     [Fact]
     public async Task Stop_and_start_change_state_and_return_the_full_id()
     {
+        // A stop that the caller cancels changes nothing.
+        using var cancel = new CancellationTokenSource();
+        var cancelled = Ops.StopAsync("shop-web-1", cancel.Token);
+        cancel.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelled);
+        Assert.Equal(ContainerState.Running, (await Ops.FindAsync("shop-web-1")).State);
+
         Assert.Equal("a1b2c3d4e5f6a7b8", await Ops.StopAsync("shop-web-1"));
         Assert.Equal(ContainerState.Exited, (await Ops.FindAsync("shop-web-1")).State);
         Assert.Equal("a1b2c3d4e5f6a7b8", await Ops.StartAsync("a1b2c3"));

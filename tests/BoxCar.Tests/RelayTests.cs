@@ -16,9 +16,11 @@ public class RelayTests
         using var guestListener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
         guestListener.Bind(new UnixDomainSocketEndPoint(framed));
         guestListener.Listen(1);
-        using var relay = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "BoxCar.Relay.dll"), listen, framed])
+        // The listen socket is given as a bare file name in the relay's own folder.
+        using var relay = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "BoxCar.Relay.dll"), "listen.sock", framed])
         {
             RedirectStandardOutput = true,
+            WorkingDirectory = dir,
         })!;
         try
         {

@@ -1,5 +1,6 @@
 using BoxCar.Core;
 using BoxCar.Core.Backends;
+using BoxCar.Core.Models;
 
 namespace BoxCar.Tests;
 
@@ -13,6 +14,14 @@ public class SettingsAndEngineSelectionTests
         Assert.True(store.Update(s => s.StopEngineOnQuit = true));
 
         Assert.True(new SettingsStore().Current.StopEngineOnQuit);
+
+        // A blank engine choice reads as the effective one but is saved blank again.
+        var path = Path.Combine(Directory.CreateTempSubdirectory("settings").FullName, "settings.json");
+        File.WriteAllText(path, """{ "EngineChoice": "" }""");
+        var blank = new SettingsStore(path);
+        Assert.Equal(EngineSelection.Bundled, blank.Current.EngineChoice);
+        Assert.True(blank.Update(s => s.Theme = "Light"));
+        Assert.Contains("\"EngineChoice\": \"\"", File.ReadAllText(path));
     }
 
     private static DiscoveryHost Host(Dictionary<string, string> env) =>
@@ -40,6 +49,21 @@ public class SettingsAndEngineSelectionTests
         EngineSelection.Apply(settings, EngineSelection.Bundled);
         var auto = EngineSelection.Resolve(settings, HeadlessBackend.BundledAvailable(Host([])), Host([]), () => false);
         Assert.Equal(EngineKind.External, auto.Kind);
+    }
+
+    [Fact]
+    public async Task A_cancelled_start_of_an_external_engine_leaves_it_stopped()
+    {
+        // A colima CLI that starts nothing, so the engine never answers.
+        var bin = Directory.CreateTempSubdirectory("bin").FullName;
+        File.WriteAllText(Path.Combine(bin, "colima"), "#!/bin/sh\n");
+        File.SetUnixFileMode(Path.Combine(bin, "colima"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        using var host = new ExternalEngineHost(new DockerEndpoint(new Uri($"unix://{bin}/.colima/default/docker.sock"), "colima"));
+        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => host.StartAsync(cancel.Token));
+        Assert.Equal(EngineStatus.Stopped, host.Status);
     }
 
     [Fact]

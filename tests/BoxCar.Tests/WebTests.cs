@@ -83,7 +83,7 @@ public class WebTests
         await using var server = await Server.StartAsync(new MockDockerBackend());
 
         var groups = await server.JsonAsync(HttpMethod.Get, "/api/containers");
-        Assert.Equal(["shop", "Standalone"], groups.EnumerateArray().Select(g => g.GetProperty("name").GetString()));
+        Assert.Equal(["Standalone", "shop"], groups.EnumerateArray().Select(g => g.GetProperty("name").GetString()));
         Assert.Equal("Running", StateOf(groups, "shop-web-1"));
 
         var stopped = await server.JsonAsync(HttpMethod.Post, "/api/containers/shop-web-1/stop");

@@ -209,11 +209,11 @@ public sealed class MockDockerBackend : IDockerBackend, IDisposable
 
     // ---- container mutations -----------------------------------------
 
-    private async Task MutateContainerAsync(string operation, string id, ContainerState newState, string action, string status)
+    private async Task MutateContainerAsync(string operation, string id, ContainerState newState, string action, string status, CancellationToken ct)
     {
         ThrowIfFailing(operation, id);
-        // Real engines take a beat to move states; reproduce that.
-        await Task.Delay(300);
+        // Real engines take a beat to move states; reproduce that. A cancel during it changes nothing.
+        await Task.Delay(300, ct);
         lock (_gate)
         {
             // An unknown id changes nothing, but the event below is still emitted for it.
@@ -224,13 +224,13 @@ public sealed class MockDockerBackend : IDockerBackend, IDisposable
     }
 
     public Task StartContainerAsync(string id, CancellationToken ct = default) =>
-        MutateContainerAsync("StartContainer", id, ContainerState.Running, "start", "Up 1 second");
+        MutateContainerAsync("StartContainer", id, ContainerState.Running, "start", "Up 1 second", ct);
 
     public Task StopContainerAsync(string id, CancellationToken ct = default) =>
-        MutateContainerAsync("StopContainer", id, ContainerState.Exited, "die", "Exited (0) 1 second ago");
+        MutateContainerAsync("StopContainer", id, ContainerState.Exited, "die", "Exited (0) 1 second ago", ct);
 
     public Task RestartContainerAsync(string id, CancellationToken ct = default) =>
-        MutateContainerAsync("RestartContainer", id, ContainerState.Running, "restart", "Up 1 second");
+        MutateContainerAsync("RestartContainer", id, ContainerState.Running, "restart", "Up 1 second", ct);
 
     public async Task RemoveContainerAsync(string id, bool force, CancellationToken ct = default)
     {
@@ -461,17 +461,20 @@ public sealed class MockDockerBackend : IDockerBackend, IDisposable
 
         // Background ticker: every 20 s flip the seed "flaky-worker"
         // container Running<->Restarting and emit the matching event so the
-        // events panel has something to show without polling.
+        // events panel has something to show without polling. It lives as long as this
+        // subscription: the finally below cancels it.
+        using var ticker = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var tickerToken = ticker.Token;
         _ = Task.Run(async () =>
         {
             const string flaky = "f6a7b8c9d0e1f2a3";
             // up starts false, so the first tick after 20 s moves the container to Running.
             var up = false;
-            while (!ct.IsCancellationRequested)
+            while (!tickerToken.IsCancellationRequested)
             {
                 // On cancellation the delay throws, which ends the ticker inside Task.Run instead
                 // of waiting for the loop check.
-                await Task.Delay(TimeSpan.FromSeconds(20), ct);
+                await Task.Delay(TimeSpan.FromSeconds(20), tickerToken);
 
                 lock (_gate)
                 {
@@ -488,7 +491,7 @@ public sealed class MockDockerBackend : IDockerBackend, IDisposable
                 }
                 Emit("container", up ? "start" : "die", flaky);
             }
-        }, ct);
+        }, tickerToken);
 
         try
         {
@@ -498,7 +501,8 @@ public sealed class MockDockerBackend : IDockerBackend, IDisposable
         finally
         {
             // This runs on cancellation, on fault completion, or when the caller stops
-            // enumerating, so later Emit calls no longer write to this channel.
+            // enumerating, so later Emit calls no longer write to this channel and the ticker stops.
+            ticker.Cancel();
             lock (_gate)
                 _eventSubscribers.Remove(channel);
         }

@@ -32,10 +32,10 @@ public static class GitClone
             }
         }
 
-        // scp-style: git@github.com:owner/repo.git
+        // scp-style: git@github.com:owner/repo.git, where "git@" may be left out
         var at = value.IndexOf('@');
         var colon = value.IndexOf(':');
-        if (at > 0 && colon > at + 1 && colon < value.Length - 1)
+        if (at != 0 && colon > at + 1 && colon < value.Length - 1)
         {
             return true;
         }
@@ -174,10 +174,15 @@ public static class GitClone
         startInfo.Environment["GIT_TERMINAL_PROMPT"] = "0";
         startInfo.Environment["GIT_ASKPASS"] = "";
         startInfo.Environment["SSH_ASKPASS"] = "";
-        // Appending keeps any ssh command the user already configured and adds BatchMode to it, so
-        // ssh fails instead of asking for a passphrase or host confirmation.
-        startInfo.Environment["GIT_SSH_COMMAND"] = (Environment.GetEnvironmentVariable("GIT_SSH_COMMAND") is { Length: > 0 } ssh ? ssh : "ssh")
-            + " -o BatchMode=yes";
+        // Appending keeps any ssh command the user already configured (the environment variable,
+        // else git's core.sshCommand) and adds BatchMode to it, so ssh fails instead of asking for
+        // a passphrase or host confirmation. An older GIT_SSH program is left to git as it is.
+        if (Environment.GetEnvironmentVariable("GIT_SSH") is not { Length: > 0 })
+        {
+            var ssh = Environment.GetEnvironmentVariable("GIT_SSH_COMMAND") is { Length: > 0 } fromEnv ? fromEnv
+                : (await GitCli.RunAsync(Path.GetTempPath(), "config --get core.sshCommand", ct).ConfigureAwait(false)).StdOut.Trim();
+            startInfo.Environment["GIT_SSH_COMMAND"] = (ssh.Length > 0 ? ssh : "ssh") + " -o BatchMode=yes";
+        }
 
         // An explicitly supplied Authorization header rides along as a one-shot
         // config value — never embedded in the URL, never written to disk.
@@ -189,9 +194,9 @@ public static class GitClone
             && remote.Scheme is "https" or "http")
         {
             startInfo.Environment["GIT_CONFIG_COUNT"] = "1";
-            // Scoped to scheme and host, so the header is sent only to that remote and not to any
-            // other host contacted during the clone.
-            startInfo.Environment["GIT_CONFIG_KEY_0"] = $"http.{remote.Scheme}://{remote.Host}/.extraheader";
+            // Scoped to scheme, host and port, so the header is sent only to that remote and not to
+            // any other host contacted during the clone.
+            startInfo.Environment["GIT_CONFIG_KEY_0"] = $"http.{remote.Scheme}://{remote.Authority}/.extraheader";
             startInfo.Environment["GIT_CONFIG_VALUE_0"] = "Authorization: " + header;
         }
 

@@ -182,8 +182,9 @@ public static class GitParsing
             return true;
         }
 
-        // The appended separator stops "/a/bc" from counting as inside "/a/b".
-        return childFull.StartsWith(parentFull + Path.DirectorySeparatorChar, comparison);
+        // The appended separator stops "/a/bc" from counting as inside "/a/b"; a root such as "/"
+        // already ends in one.
+        return childFull.StartsWith(Path.EndsInDirectorySeparator(parentFull) ? parentFull : parentFull + Path.DirectorySeparatorChar, comparison);
     }
 
     private static string? StripGitSuffix(string s) =>

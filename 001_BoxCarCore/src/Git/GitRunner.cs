@@ -70,7 +70,8 @@ public static class GitCli
         var psi = new ProcessStartInfo
         {
             FileName = "git",
-            Arguments = $"-C \"{workingDir}\" {args}",
+            // An argument list, so a folder with a quote or a trailing backslash reaches git as is.
+            ArgumentList = { "-C", workingDir },
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,
@@ -81,6 +82,7 @@ public static class GitCli
         // Skipping optional locks keeps read-only commands from contending with other git
         // processes.
         psi.Environment["GIT_OPTIONAL_LOCKS"] = "0";
+        foreach (var arg in args.Split(' ', StringSplitOptions.RemoveEmptyEntries)) psi.ArgumentList.Add(arg);
 
         try
         {
@@ -89,6 +91,8 @@ public static class GitCli
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // The 5 second limit covers both reading the output and the wait for exit.
             cts.CancelAfter(Timeout);
+            // A git that outlives the limit or the caller is killed rather than left running.
+            using var kill = cts.Token.Register(() => { try { process.Kill(entireProcessTree: true); } catch { } });
             // Both streams are read before waiting, so a full pipe cannot stall git before it
             // exits.
             Task<string> stdOut = process.StandardOutput.ReadToEndAsync(cts.Token);

@@ -38,7 +38,7 @@ public sealed record ExecOutcome(
 /// </param>
 /// <param name="TimedOut">True when the command did not exit within its deadline.</param>
 /// <param name="Truncated">True when the output was larger than the most we will keep in memory.</param>
-/// <param name="Note">A line for the banner, or empty when the outcome speaks for itself.</param>
+/// <param name="Note">A line for the banner, or null when the outcome speaks for itself.</param>
 /// <param name="Output">The command's output, combining stdout and stderr as a terminal would.</param>
 public sealed record ComposeOutcome(
     string Project,

@@ -179,8 +179,9 @@ public sealed class LinuxPrerequisiteChecker(DockerEndpoint? endpoint) : IPrereq
                     script.Add(packageManager.RootScript);
             }
             // Runs even when no package was installed, which covers the stopped-service case. "||
-            // true" keeps a failed enable from ending the && chain.
-            script.Add("systemctl enable --now docker || true");
+            // true" keeps a failed enable from ending the && chain; the braces keep it from also
+            // passing over a failed install before it.
+            script.Add("{ systemctl enable --now docker || true; }");
         }
 
         if (wanted.Contains(SocketAccessId))

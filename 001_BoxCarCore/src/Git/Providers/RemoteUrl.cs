@@ -36,9 +36,9 @@ public sealed record RemoteUrl(string Host, string Owner, string Repo, bool IsSs
         // git's own scp-like form: [user@]host:owner/repo — no scheme, no port.
         var at = s.IndexOf('@');
         var colon = s.IndexOf(':');
-        // Needs a non-empty user before "@", a non-empty host between "@" and ":", and something
-        // after ":". A colon ahead of the "@" never matches.
-        if (at > 0 && colon > at + 1 && colon < s.Length - 1)
+        // Takes a user before "@" only when it is non-empty, then needs a non-empty host before ":"
+        // and something after it. A colon ahead of the "@" never matches.
+        if (at != 0 && colon > at + 1 && colon < s.Length - 1)
             return Split(s[(at + 1)..colon], s[(colon + 1)..], isSsh: true);
 
         return null;
