@@ -13,7 +13,7 @@ namespace BoxCar.Engine.Windows.HyperV;
 public static class HcsInterop
 {
     [DllImport("computecore.dll", ExactSpelling = true)]
-    private static extern int HcsCreateOperation(nint context, nint callback, out nint operation);
+    private static extern nint HcsCreateOperation(nint context, nint callback);
 
     [DllImport("computecore.dll", ExactSpelling = true, CharSet = CharSet.Unicode)]
     private static extern int HcsEnumerateComputeSystems(
@@ -41,7 +41,7 @@ public static class HcsInterop
         nint result = 0;
         try
         {
-            if (HcsCreateOperation(0, 0, out operation) < 0 || operation == 0)
+            if ((operation = HcsCreateOperation(0, 0)) == 0)
                 return null;
 
             // The query limits enumeration to compute systems owned by WSL.

@@ -640,7 +640,7 @@ public sealed class VfkitEngineHost(EngineLayout? layout = null,
         startInfo.ArgumentList.Add("--device");
         startInfo.ArgumentList.Add("virtio-serial,logFilePath=" + ConsoleLogPath);
         startInfo.ArgumentList.Add("--device");
-        startInfo.ArgumentList.Add($"virtio-vsock,port=62374,socketURL={FramedVsockSocketPath},connect");
+        startInfo.ArgumentList.Add($"virtio-vsock,port={VsockPort},socketURL={FramedVsockSocketPath},connect");
         // vfkit's REST API (state changes and inspect) on a unix socket.
         startInfo.ArgumentList.Add("--restful-uri");
         startInfo.ArgumentList.Add("unix://" + RestSocketPath);
