@@ -12,6 +12,7 @@ using BoxCar.Engine.Windows.Prerequisites;
 using BoxCar.Engine.Windows.Relay;
 using BoxCar.Engine.Windows.Wsl;
 using static BoxCar.Core.Prerequisites.PrerequisiteState;
+using BindingFlags = System.Reflection.BindingFlags;
 
 namespace BoxCar.Tests;
 
@@ -62,6 +63,48 @@ public class EngineTests
         await guestOut.DisposeAsync();
         await lost.Task.WaitAsync(TimeSpan.FromSeconds(5));
         await Assert.ThrowsAsync<IOException>(() => transport.ConnectAsync(default));
+    }
+
+    [Fact]
+    public async Task Stdio_mux_forgets_a_cancelled_connect_sends_a_cancelled_write_whole_and_ends_reads_on_dispose()
+    {
+        // The guest pipe holds at most one unread byte, so every frame waits for the guest to read it.
+        Pipe toGuest = new(new PipeOptions(pauseWriterThreshold: 1, resumeWriterThreshold: 1)), fromGuest = new();
+        var transport = new StdioMuxTransport();
+        transport.Attach(new MuxEndpoint(toGuest.Writer.AsStream(), fromGuest.Reader.AsStream(), () => false));
+        var guestIn = toGuest.Reader.AsStream();
+        var streams = (System.Collections.IDictionary)typeof(StdioMuxTransport)
+            .GetField("_streams", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(transport)!;
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => transport.ConnectAsync(new CancellationToken(true)));
+        Assert.Empty(streams);
+
+        var connect = transport.ConnectAsync(default);
+        Assert.Equal((2u, 1, 0), await ReadFrame(guestIn));
+        var stream = await connect;
+        // Cancelled while its header waits on the guest, a write still sends the payload that header announces.
+        using var cts = new CancellationTokenSource();
+        _ = stream.WriteAsync(new byte[100], cts.Token).AsTask();
+        cts.Cancel();
+        Assert.Equal((2u, 2, 100), await ReadFrame(guestIn).WaitAsync(TimeSpan.FromSeconds(5)));
+
+        // Disposing the transport ends a read that waits on the guest.
+        var read = stream.ReadAsync(new byte[8]).AsTask();
+        transport.Dispose();
+        await Assert.ThrowsAsync<IOException>(() => read.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
+    public async Task Pipe_relay_pump_still_ends_its_direction_when_the_destination_breaks()
+    {
+        // A pipe whose reader has gone: the pump's write fails, and its direction still ends.
+        using var broken = new System.IO.Pipes.AnonymousPipeServerStream(System.IO.Pipes.PipeDirection.Out);
+        broken.DisposeLocalCopyOfClientHandle();
+        var ended = false;
+        var pump = (Task)typeof(PipeRelayServer).GetMethod("PumpAsync", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [new MemoryStream([1, 2, 3]), broken, (Action)(() => ended = true), CancellationToken.None])!;
+        await Assert.ThrowsAsync<IOException>(() => pump);
+        Assert.True(ended);
     }
 
     [Fact]

@@ -246,9 +246,12 @@ public sealed class PipeRelayServer : IDisposable
         {
             // pipe torn down mid-copy
         }
-        // Runs on every exit path, including cancellation and disposal, so the half-close or
-        // teardown always reaches the other side.
-        onSourceEof();
+        finally
+        {
+            // Runs on every exit path, including cancellation, disposal and a failed write, so the
+            // half-close or teardown always reaches the other side.
+            onSourceEof();
+        }
     }
 
     public void Dispose()

@@ -85,6 +85,8 @@ public sealed class StdioMuxTransport : IRelayTransport, IDisposable
         // The handler captures its own endpoint, so a late exit from a replaced process is ignored
         // by the identity check in OnEndpointLost.
         process.Exited += (_, _) => OnEndpointLost(endpoint);
+        // A restart replaces the exited process, whose handles are released here.
+        _process?.Dispose();
         _process = process;
         Attach(endpoint);
         // Standard error is redirected but never read elsewhere, so it is drained to keep a full
@@ -138,9 +140,16 @@ public sealed class StdioMuxTransport : IRelayTransport, IDisposable
         var stream = new MuxStream(this, id);
         using (_gate.EnterScope())
             _streams[id] = stream;
-        // If this write throws, the stream stays in the table until the endpoint is lost, since
-        // nothing here removes it.
-        await WriteFrameAsync(id, OpConnect, default, ct).ConfigureAwait(false);
+        // If this write throws or is cancelled, the stream leaves the table again.
+        try
+        {
+            await WriteFrameAsync(id, OpConnect, default, ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            RemoveStream(id);
+            throw;
+        }
         return stream;
     }
 
@@ -207,16 +216,17 @@ public sealed class StdioMuxTransport : IRelayTransport, IDisposable
         if (endpoint is null || endpoint.HasExited())
             throw new IOException("stdio-mux guest process exited");
         // One writer at a time, so a header and its payload from different streams never
-        // interleave on stdin.
+        // interleave on stdin. The header and payload writes ignore the token, since a header
+        // without its payload would break the framing for every stream.
         await _writeLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             var stdin = endpoint.ToGuest;
             var header = new byte[HeaderSize];
             MuxProtocol.WriteHeader(header, id, op, payload.Length);
-            await stdin.WriteAsync(header, ct).ConfigureAwait(false);
+            await stdin.WriteAsync(header, CancellationToken.None).ConfigureAwait(false);
             if (payload.Length > 0)
-                await stdin.WriteAsync(payload, ct).ConfigureAwait(false);
+                await stdin.WriteAsync(payload, CancellationToken.None).ConfigureAwait(false);
             await stdin.FlushAsync(ct).ConfigureAwait(false);
         }
         finally
@@ -229,13 +239,16 @@ public sealed class StdioMuxTransport : IRelayTransport, IDisposable
     {
         // Set before killing the process so the exit this causes does not raise Exited.
         _disposed = true;
+        MuxEndpoint? endpoint;
         using (_gate.EnterScope())
         {
             try { _process?.Kill(entireProcessTree: true); } catch { }
             _process?.Dispose();
             _process = null;
-            _endpoint = null;
+            endpoint = _endpoint;
         }
+        // Clearing the endpoint as a loss also completes the open streams, so pending reads end.
+        if (endpoint is not null) OnEndpointLost(endpoint);
         _writeLock.Dispose();
     }
 
