@@ -222,8 +222,8 @@ public class App : Application
             _mainWindow.Opened += (_, _) => StartupTrace.Mark("window_ms");
         }
         _mainWindow.Show();
-        // Restores the window if it was minimised before activating it.
-        _mainWindow.WindowState = WindowState.Normal;
+        // Restores the window if it was minimised before activating it; a maximised one stays so.
+        if (_mainWindow.WindowState == WindowState.Minimized) _mainWindow.WindowState = WindowState.Normal;
         _mainWindow.Activate();
         PromptForUsageModeIfNeeded();
     }

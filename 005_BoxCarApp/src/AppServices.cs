@@ -143,8 +143,10 @@ public sealed class AppServices : IDisposable
                 await BoxCar.Engine.Windows.ContextRegistrar.EnsureRegisteredAsync().ConfigureAwait(false);
             }
         }
-        catch
+        catch (Exception ex)
         {
+            // Recorded with the other startup milestones, so a failed start is not lost.
+            StartupTrace.Mark($"engine_start_failed ({ex.GetType().Name}: {ex.Message})");
         }
     }
 

@@ -45,4 +45,8 @@ internal static class Program
     /// The process-wide stopwatch that startup milestones are measured against.
     /// </summary>
     public static readonly Stopwatch StartupClock = Stopwatch.StartNew();
+
+    // A static constructor makes the runtime start StartupClock before Main runs, not at the
+    // first milestone that reads it.
+    static Program() { }
 }

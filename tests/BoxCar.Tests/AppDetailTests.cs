@@ -91,6 +91,86 @@ public sealed class AppDetailTests : IDisposable
     }
 
     [EngineFact]
+    public async Task A_stopped_container_that_starts_while_its_pane_is_open_enables_the_terminal_tab()
+    {
+        var id = EngineCli.Docker("create", "--name", $"detail-{_id}", "-l", $"boxcar.test={_id}", "local/busybox:1", "sleep", "600");
+        var handoff = new AgentHandoff(_services, new TerminalViewModel(_services), () => { });
+        async Task<ContainerRowViewModel> Row()
+        {
+            await _services.Store.ReconcileAsync();
+            return new ContainerRowViewModel(_services, _services.Store.Containers.Items.Single(c => c.Id == id), handoff);
+        }
+        var containers = await Ui(() => new ContainersViewModel(_services, handoff));
+        var stopped = await Row();
+        var detail = await Ui(() => { containers.Select(stopped); return containers.Detail!; });
+        Assert.False(detail.CanOpenTerminal);
+        var changed = new List<string?>();
+        detail.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        EngineCli.Docker("start", id);
+        var running = await Row();
+        await Ui(() => containers.Select(running));
+        Assert.True(detail.CanOpenTerminal);
+        Assert.Contains(nameof(detail.CanOpenTerminal), changed);
+        Assert.Contains(nameof(detail.TerminalUnavailableReason), changed);
+    }
+
+    [EngineFact]
+    public async Task Files_a_listing_or_preview_that_returns_late_leaves_the_newer_one_in_place()
+    {
+        using var vm = await Detail("sleep 600");
+        // /pipe is a named pipe, whose read waits for a writer; the container's /bin/sh holds each
+        // command naming "slow" until a line reaches the named pipe /gate.
+        void Shell(string script) => EngineCli.Docker("exec", vm.Info.Id, "busybox", "sh", "-c", script);
+        Shell("mkdir -p /fast/slow /slow; echo note > /note; mkfifo /gate /pipe; rm /bin/sh; " +
+              "printf '#!/bin/busybox sh\\ncase \"$2\" in *slow*) read x < /gate;; esac\\nexec /bin/busybox sh \"$@\"\\n' > /bin/sh; chmod +x /bin/sh");
+        await Ui(() => vm.SelectedTabIndex = 4);
+        var slow = await Eventually(() => vm.Files.Entries.FirstOrDefault(e => e.Name == "slow"));
+        ContainerFileRowViewModel Entry(string name) => vm.Files.Entries.Single(e => e.Name == name);
+
+        // A preview still reading when another file opens keeps out of it.
+        await Ui(() => { Entry("pipe").OpenCommand.Execute().Subscribe(); Entry("note").OpenCommand.Execute().Subscribe(); });
+        await Eventually(() => vm.Files.PreviewText == "note\n" ? vm : null);
+        Shell("echo late > /pipe");
+        await Task.Delay(1500);
+        Assert.Equal(("/note", "note\n"), await Ui(() => (vm.Files.PreviewPath, vm.Files.PreviewText)));
+        // A listing still running when another folder opens keeps out of it.
+        await Ui(() => { slow.OpenCommand.Execute().Subscribe(); Entry("fast").OpenCommand.Execute().Subscribe(); });
+        var inner = await Eventually(() => vm.Files.CurrentPath == "/fast" ? vm.Files.Entries.FirstOrDefault(e => e.Name == "slow") : null);
+        Shell("echo > /gate");
+        await Task.Delay(1500);
+        Assert.Equal(("/fast", false), await Ui(() => (vm.Files.CurrentPath, vm.Files.IsLoading)));
+
+        // While the newest listing runs, an older one that ends leaves the indicator on.
+        await Ui(() => { vm.Files.UpCommand.Execute().Subscribe(); inner.OpenCommand.Execute().Subscribe(); });
+        await Task.Delay(1500);
+        Assert.Equal(("/fast", true), await Ui(() => (vm.Files.CurrentPath, vm.Files.IsLoading)));
+        Shell("echo > /gate");
+        await Eventually(() => vm.Files.CurrentPath == "/fast/slow" && !vm.Files.IsLoading ? vm : null);
+    }
+
+    [Fact]
+    public async Task Restarting_a_live_shell_leaves_the_fresh_one_running()
+    {
+        var session = await Ui(() => new TerminalSessionViewModel("t", "t", Path.GetTempPath(), null, null, _ => { }, _ => { },
+            "/bin/sh", ["-c", "echo up; sleep 600"]));
+        var (old, screen) = await Ui(() =>
+        {
+            var control = session.GetOrCreateControl();
+            session.EnsureLaunched();
+            return (control, (SelectableTextBlock)((TerminalView)control.Content!).Content!);
+        });
+        await Eventually(() => screen.Text?.Contains("up") == true ? screen : null);
+        var killed = new TaskCompletionSource();
+        old.ProcessExited += (_, _) => killed.TrySetResult();
+
+        await Ui(() => { session.ResetSession(); session.GetOrCreateControl(); session.EnsureLaunched(); });
+        await killed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal((false, ""), await Ui(() => (session.IsExited, session.StatusText)));
+        await Ui(session.Kill);
+    }
+
+    [EngineFact]
     public async Task The_terminal_tab_runs_a_shell_in_the_container_on_a_pty_and_reports_its_exit()
     {
         using var vm = await Detail("sleep 600");

@@ -89,6 +89,30 @@ public sealed class AppReposTests : IDisposable
         Assert.True(Assert.Single(row.LinkedContainers).DotRunning);
     }
 
+    /// <summary>A secret store that takes a moment to answer, as a system keychain can.</summary>
+    private sealed class SlowSecrets : BoxCar.Core.Secrets.ISecretStore
+    {
+        public string Description => "slow store";
+        public async Task<string?> GetAsync(string key, CancellationToken ct = default) { await Task.Delay(200, ct); return "token"; }
+        public Task SetAsync(string key, string value, CancellationToken ct = default) => Task.CompletedTask;
+        public Task DeleteAsync(string key, CancellationToken ct = default) => Task.CompletedTask;
+    }
+
+    [Fact]
+    public async Task A_second_clone_click_while_the_provider_token_is_read_starts_no_second_clone()
+    {
+        var dir = Directory.CreateTempSubdirectory("boxcar-clone").FullName;
+        var settings = new BoxCar.Core.SettingsStore(Path.Combine(dir, "settings.json"));
+        settings.Update(s => s.GitProviders.Add(new BoxCar.Core.Git.Providers.ProviderConnection { ProviderId = "gitea", Host = "127.0.0.1", Username = "me" }));
+        using var providers = new BoxCar.Core.Git.Providers.GitProviderService(settings, new SlowSecrets());
+        var clone = new CloneRepoViewModel(settings, providers) { Url = "https://127.0.0.1:9/me/app.git", ParentDirectory = dir };
+
+        var first = clone.CloneAsync();
+        var second = clone.CloneAsync();
+        Assert.True(second.IsCompletedSuccessfully && !second.Result, "the second click started another clone");
+        Assert.False(await first);
+    }
+
     [Fact]
     public async Task A_provider_connection_that_cannot_reach_its_host_says_so_and_saves_nothing()
     {

@@ -43,6 +43,31 @@ public sealed class AppSettingsTests : IDisposable
         Assert.Equal(("unix:///tmp/elsewhere.sock", false, true), (Saved.EngineChoice, choice.HasCustomEndpointError, choice.NeedsRelaunch));
     }
 
+    [EngineFact]
+    public async Task On_a_machine_that_has_every_prerequisite_the_setup_section_stays_hidden()
+    {
+        var vm = new SettingsViewModel(_services);
+        await _services.Setup.EvaluateAsync();
+        Assert.Equal((true, 0), (_services.Setup.Report.Items.Count > 0, _services.Setup.Report.Unmet.Count));
+        Assert.False(vm.ShowSetupSection);
+    }
+
+    [Fact]
+    public async Task A_rescan_clears_its_scanning_flag_on_the_ui_thread()
+    {
+        var cleared = new TaskCompletionSource<bool>();
+        await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            var choice = new EngineChoiceViewModel(new SettingsStore(Path.Combine(_dir, "choice.json")), bundledAvailable: false, launchChoice: null);
+            choice.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(choice.IsScanning) && !choice.IsScanning)
+                    cleared.TrySetResult(Avalonia.Threading.Dispatcher.UIThread.CheckAccess());
+            };
+        });
+        Assert.True(await cleared.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+    }
+
     [Fact]
     public async Task Commercial_starts_the_trial_and_activation_says_why_it_failed()
     {

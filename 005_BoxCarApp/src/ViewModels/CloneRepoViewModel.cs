@@ -334,12 +334,14 @@ public sealed class CloneRepoViewModel : ViewModelBase
                 {
                     _retryAfterConnect = null;
                     // A row matches on repository name and on owner. The owner matches either
-                    // exactly or when the pasted owner ends with the row's owner. If nothing
-                    // matches, the selection is cleared.
-                    SelectedRepository = Repositories.FirstOrDefault(r =>
+                    // exactly or when the pasted owner ends with "/" and the row's owner; an exact
+                    // owner wins. If nothing matches, the selection is cleared.
+                    SelectedRepository = Repositories.Where(r =>
                         string.Equals(r.Repo.Name, remote.Repo, StringComparison.OrdinalIgnoreCase) &&
                         (string.Equals(r.Repo.Owner, remote.Owner, StringComparison.OrdinalIgnoreCase) ||
-                         remote.Owner.EndsWith(r.Repo.Owner, StringComparison.OrdinalIgnoreCase)));
+                         remote.Owner.EndsWith("/" + r.Repo.Owner, StringComparison.OrdinalIgnoreCase)))
+                        .OrderByDescending(r => string.Equals(r.Repo.Owner, remote.Owner, StringComparison.OrdinalIgnoreCase))
+                        .FirstOrDefault();
                 }
             }
             catch (OperationCanceledException) { return; }
@@ -569,6 +571,13 @@ public sealed class CloneRepoViewModel : ViewModelBase
         if (!CanClone) return false;
         var request = Request;
 
+        // Cloning starts before the token is read, so a second click meanwhile finds CanClone false.
+        Phase = ClonePhase.Cloning;
+        FixProvider = null;
+        ProgressPercent = 0;
+        IsProgressIndeterminate = true;
+        ProgressStep = "Counting objects";
+
         // Private repos need a real token: a bearer header for the connected provider.
         var connection = IsUrlMode
             ? ParsedUrl is { IsSsh: false } parsed ? _providers.ConnectionForHost(parsed.Host) : null
@@ -576,12 +585,6 @@ public sealed class CloneRepoViewModel : ViewModelBase
         if (connection is not null &&
             await _providers.CloneAuthorizationAsync(connection) is { } header)
             request = request with { AuthorizationHeader = header };
-
-        Phase = ClonePhase.Cloning;
-        FixProvider = null;
-        ProgressPercent = 0;
-        IsProgressIndeterminate = true;
-        ProgressStep = "Counting objects";
 
         _cloneCts = new CancellationTokenSource();
         try

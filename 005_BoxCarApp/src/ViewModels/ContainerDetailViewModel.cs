@@ -120,7 +120,13 @@ public sealed class ContainerDetailViewModel : ViewModelBase, IDisposable
     public ContainerInfo Info
     {
         get => _info;
-        private set => this.RaiseAndSetIfChanged(ref _info, value);
+        private set
+        {
+            this.RaiseAndSetIfChanged(ref _info, value);
+            // Both are derived from the container's state, so bound controls need telling.
+            this.RaisePropertyChanged(nameof(CanOpenTerminal));
+            this.RaisePropertyChanged(nameof(TerminalUnavailableReason));
+        }
     }
 
     internal void UpdateInfo(ContainerInfo info) => Info = info;

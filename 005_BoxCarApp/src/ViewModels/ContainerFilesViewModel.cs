@@ -31,6 +31,8 @@ public sealed class ContainerFilesViewModel : ViewModelBase
     /// time.
     /// </summary>
     bool _loadedOnce;
+    /// <summary>Counts navigations, so only the latest one's listing is shown.</summary>
+    int _navigation;
     string? _previewPath;
     string _previewText = "";
 
@@ -128,12 +130,15 @@ public sealed class ContainerFilesViewModel : ViewModelBase
 
     async Task NavigateAsync(string path, bool fallbackToPreview)
     {
+        var navigation = ++_navigation;
         IsLoading = true;
         try
         {
             // The listing reports failures through directory.Error rather than throwing; only
             // cancellation escapes as an exception.
             var directory = await _files.ListAsync(_containerId, path, _ct);
+            // A newer navigation has started meanwhile: its listing is the one to show.
+            if (navigation != _navigation) return;
             // A plain directory with an error still navigates and shows the error; only a symlink
             // falls back to preview.
             if (directory.HasError && fallbackToPreview)
@@ -158,9 +163,8 @@ public sealed class ContainerFilesViewModel : ViewModelBase
         }
         finally
         {
-            // Two navigations can overlap; whichever finishes first clears IsLoading while the
-            // other is still running.
-            IsLoading = false;
+            // Two navigations can overlap; only the latest clears IsLoading.
+            if (navigation == _navigation) IsLoading = false;
         }
     }
 
@@ -172,8 +176,9 @@ public sealed class ContainerFilesViewModel : ViewModelBase
         PreviewText = "Loading…";
         try
         {
-            // Capped at fetch time.
-            PreviewText = await _files.ReadTextAsync(_containerId, path, PreviewByteLimit, _ct);
+            // Capped at fetch time. A preview of another file opened meanwhile keeps its own text.
+            var text = await _files.ReadTextAsync(_containerId, path, PreviewByteLimit, _ct);
+            if (PreviewPath == path) PreviewText = text;
         }
         catch (OperationCanceledException)
         {

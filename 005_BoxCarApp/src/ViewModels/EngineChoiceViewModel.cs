@@ -174,8 +174,8 @@ public sealed class EngineChoiceViewModel : ViewModelBase
         }
         finally
         {
-            // Set from whichever thread the await resumed on.
-            IsScanning = false;
+            // The await may resume off the UI thread, and IsScanning is bound, so it is cleared there.
+            Dispatcher.UIThread.Post(() => IsScanning = false);
         }
     }
 

@@ -306,7 +306,7 @@ public sealed class SettingsViewModel : ViewModelBase
 
     /// <summary>Only shown once there's a blocker it can actually do
     /// something about — on a normal machine the page stays quiet.</summary>
-    public bool ShowSetupSection => _services.Setup.Report.Items.Count > 0;
+    public bool ShowSetupSection => _services.Setup.Report.Unmet.Count > 0;
 
     public string SetupSummary
     {

@@ -184,9 +184,11 @@ public sealed class TerminalSessionViewModel : ViewModelBase
             ? WorkingDirectory
             : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
-        // The exit event is marshalled to the UI thread because it sets bound properties.
+        // The exit event is marshalled to the UI thread because it sets bound properties. A
+        // control killed by a restart exits after it was replaced, and its exit is dropped.
         control.ProcessExited += (_, e) => Dispatcher.UIThread.Post(() =>
         {
+            if (_control != control) return;
             IsExited = true;
             StatusText = $"Shell exited (code {e.ExitCode}).";
         });
