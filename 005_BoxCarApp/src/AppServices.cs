@@ -145,7 +145,7 @@ public sealed class AppServices : IDisposable
         }
         catch (Exception ex)
         {
-            // Recorded with the other startup milestones, so a failed start is not lost.
+            // Recorded in startup.log with the startup milestones (when startup tracing is on).
             StartupTrace.Mark($"engine_start_failed ({ex.GetType().Name}: {ex.Message})");
         }
     }
