@@ -114,10 +114,9 @@ public sealed class SettingsStore
                 Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
                 var tmp = _path + ".tmp";
                 // A choice only normalized at load is written back blank, so Auto stays Auto.
-                var choice = _current.EngineChoice;
-                if (choice == _normalizedChoice) _current.EngineChoice = "";
-                try { File.WriteAllText(tmp, JsonSerializer.Serialize(_current, Options)); }
-                finally { _current.EngineChoice = choice; }
+                var json = JsonSerializer.SerializeToNode(_current, Options)!;
+                if (_current.EngineChoice == _normalizedChoice) json[nameof(UserSettings.EngineChoice)] = "";
+                File.WriteAllText(tmp, json.ToJsonString(Options));
                 // The move replaces the target in one step, and a leftover .tmp from a crash is
                 // simply overwritten by the next save.
                 File.Move(tmp, _path, overwrite: true);

@@ -145,7 +145,9 @@ public sealed class AppServices : IDisposable
         }
         catch (Exception ex)
         {
-            // Recorded in startup.log with the startup milestones (when startup tracing is on).
+            // Reported on stderr, and recorded in startup.log with the startup milestones when
+            // startup tracing is on.
+            Console.Error.WriteLine($"engine start failed: {ex.Message}");
             StartupTrace.Mark($"engine_start_failed ({ex.GetType().Name}: {ex.Message})");
         }
     }

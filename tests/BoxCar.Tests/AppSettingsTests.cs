@@ -26,7 +26,7 @@ public sealed class AppSettingsTests : IDisposable
     private UserSettings Saved => new SettingsStore(Path.Combine(_dir, "settings.json")).Current;
 
     [Fact]
-    public void Toggles_persist_and_a_custom_endpoint_that_is_no_docker_uri_is_refused()
+    public async Task Toggles_persist_and_a_custom_endpoint_that_is_no_docker_uri_is_refused()
     {
         var vm = new SettingsViewModel(_services);
         vm.StopEngineOnQuit = true;
@@ -34,6 +34,8 @@ public sealed class AppSettingsTests : IDisposable
         Assert.Equal((true, true), (Saved.StopEngineOnQuit, Saved.McpVerifyTools));
 
         var choice = vm.EngineChoice!;
+        // The background scan rebuilds the options when it ends, so the choice is made after it.
+        for (var i = 0; i < 100 && choice.IsScanning; i++) await Task.Delay(50);
         choice.Options.Single(o => o.IsCustom).IsSelected = true;
         choice.CustomEndpoint = "foo://x";
         Assert.Equal("'foo://' is not a Docker endpoint BoxCar can use. Use unix://, npipe:// or tcp://.", choice.CustomEndpointError);
