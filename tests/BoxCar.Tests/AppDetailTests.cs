@@ -22,7 +22,7 @@ public sealed class AppDetailTests : IDisposable
 
     public void Dispose()
     {
-        EngineCli.RemoveLabelled($"boxcar.test={_id}");
+        if (EngineFactAttribute.Host is not null) EngineCli.RemoveLabelled($"boxcar.test={_id}");
         _services.Dispose();
     }
 
